@@ -22,7 +22,7 @@ namespace Obdera.Common
             return (new Windows.ApplicationModel.Resources.ResourceLoader()).GetString(resource);
         }
 
-        public static string GetResourceStringOrDefault(string resource)
+        public static string GetResourceStringOrDefault(this string resource)
         {
             var output = GetResourceString(resource);
             // Falls back to the key itself when no localized text is found, so callers always get
