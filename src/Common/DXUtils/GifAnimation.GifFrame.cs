@@ -66,7 +66,7 @@ namespace Obdera.Common.DXUtils
             {
                 // The image is released whatever the value of disposing, and the field is left
                 // null, so a second call does nothing.
-                Utilities.Dispose(ref image);
+                SharpDX.Utilities.Dispose(ref image);
             }
         }
     }

@@ -33,7 +33,7 @@ namespace Obdera.Common.DXUtils
 
         public static byte[] ReadData(string relativePath)
         {
-            return SharpDX.IO.NativeFile.ReadAllBytes(System.IO.Path.Combine(Package.Current.InstalledLocation.Path, relativePath));
+            return System.IO.File.ReadAllBytes(System.IO.Path.Combine(Package.Current.InstalledLocation.Path, relativePath));
         }
 
         public static PixelShader LoadPixelShader(Device device, string path)

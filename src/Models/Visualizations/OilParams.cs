@@ -1,6 +1,5 @@
 using Obdera.Common;
 using Obdera.Common.Extensions;
-using Obdera.Models.Particles;
 using System;
 using System.Globalization;
 using Windows.Storage;

@@ -109,11 +109,10 @@ namespace Obdera.Models.Visualizations
                     }
                     else if (this.AudioWaveFormat.BitsPerSample == 24)
                     {
-                        // Only the low three bytes of byteSample are overwritten; the fourth stays
-                        // zero from allocation, so the 24-bit value is read without sign
-                        // extension.
-                        System.Array.Copy(buffer, sampleOffset, byteSample, 0, 3);
-                        sampleValue += BitConverter.ToInt32(byteSample, 0) / 16777216f;
+                        // The three bytes go to the top of byteSample, so the sign is kept; the low
+                        // byte stays zero from allocation.
+                        System.Array.Copy(buffer, sampleOffset, byteSample, 1, 3);
+                        sampleValue += BitConverter.ToInt32(byteSample, 0) / 2147483648f;
                     }
                     else
                     {
@@ -176,8 +175,8 @@ namespace Obdera.Models.Visualizations
                     }
                     else if (this.AudioWaveFormat.BitsPerSample == 24)
                     {
-                        System.Array.Copy(buffer, sampleOffset, byteSample, 0, 3);
-                        sampleValue += BitConverter.ToInt32(byteSample, 0) / 16777216f * outputAmplification;
+                        System.Array.Copy(buffer, sampleOffset, byteSample, 1, 3);
+                        sampleValue += BitConverter.ToInt32(byteSample, 0) / 2147483648f * outputAmplification;
                     }
                     else
                     {

@@ -1,0 +1,12 @@
+namespace Obdera.Models
+{
+    /// <summary>
+    /// Where the visualizations get their sound from.
+    /// </summary>
+    public enum SoundSource
+    {
+        Microphone,
+        System,
+        Player
+    }
+}
