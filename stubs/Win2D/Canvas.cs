@@ -72,36 +72,10 @@ namespace Microsoft.Graphics.Canvas
         /// <summary>Reads the pixel size from a PNG, GIF, BMP or JPEG header; anything else fails as WIC does.</summary>
         static CanvasBitmap FromBytes(byte[] d)
         {
-            int BE(int at) => d[at] << 8 | d[at + 1];
-            int LE(int at) => d[at] | d[at + 1] << 8;
-            int w = 0, h = 0;
-            try
-            {
-                if (d[0] == 0x89 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G')
-                    (w, h) = (BE(16) << 16 | BE(18), BE(20) << 16 | BE(22));
-                else if (d[0] == 'G' && d[1] == 'I' && d[2] == 'F')
-                    (w, h) = (LE(6), LE(8));
-                else if (d[0] == 'B' && d[1] == 'M')
-                    (w, h) = (LE(18) | LE(20) << 16, Math.Abs(LE(22) | LE(24) << 16));
-                else if (d[0] == 0xFF && d[1] == 0xD8)
-                {
-                    // Walk the JPEG segments up to the start-of-frame marker (C0-CF, less C4, C8, CC).
-                    for (int pos = 2; ; pos += 2 + BE(pos + 2))
-                    {
-                        byte marker = d[pos + 1];
-                        if (d[pos] != 0xFF) break;
-                        if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
-                        {
-                            (w, h) = (BE(pos + 7), BE(pos + 5));
-                            break;
-                        }
-                    }
-                }
-            }
-            catch (IndexOutOfRangeException) { }
-            if (w <= 0 || h <= 0)
+            var header = ImageHeader.Read(d);
+            if (header == null || header.Width <= 0 || header.Height <= 0)
                 throw new Exception("No imaging component suitable to complete this operation was found.") { HResult = unchecked((int)0x88982F50) };
-            return new CanvasBitmap((uint)w, (uint)h, 96);
+            return new CanvasBitmap((uint)header.Width, (uint)header.Height, 96);
         }
     }
 
