@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Numerics;
+using System.Threading.Tasks;
 using Obdera.Common;
 using Obdera.CoreAudio.Common;
 using Obdera.Models;
@@ -20,6 +21,7 @@ namespace Obdera.Tests
         {
             public Complex[] Read(int count) => ReadSamples(count);
             public Complex[] ReadResampled(int count, int rate) => ReadResampledSamples(count, rate);
+            protected override Task TimerTick() => Task.CompletedTask;
         }
 
         public AudioReadingTests()

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Numerics;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.UI.Xaml.Controls;
 using Obdera.Common;
@@ -17,6 +19,20 @@ namespace Obdera.Models.Visualizations
         private SwapChainPanel swapChainPanel;
 
         protected const int syncInterval = 0;
+        /// <summary>
+        /// Period of the frame timer in milliseconds, shared by the 2D and 3D visualizations.
+        /// </summary>
+        protected const int timerInterval = 16;
+
+        private readonly object timerLock = new object();
+        private CancellationTokenSource timer;
+        private bool timerStarted;
+        private bool stopped;
+
+        /// <summary>
+        /// Timer periods that went by while the previous tick (with its draw) was still running.
+        /// </summary>
+        protected int SkippedFrames { get; private set; }
 
         public virtual Type ParamsPage
         {
@@ -58,6 +74,97 @@ namespace Obdera.Models.Visualizations
 
         protected virtual void InitSwapChain(float width, float height)
         {
+        }
+
+        /// <summary>
+        /// Runs on a thread-pool thread; the next tick starts only after this one completed.
+        /// </summary>
+        protected abstract Task TimerTick();
+
+        protected void StartTimer()
+        {
+            lock (this.timerLock)
+            {
+                if (this.stopped) return;
+                this.timerStarted = true;
+                this.RunTimer();
+            }
+        }
+
+        private void RunTimer()
+        {
+            if (this.timer != null) return;
+            var cancellation = this.timer = new CancellationTokenSource();
+            Task.Run(() => this.TimerLoop(cancellation.Token));
+        }
+
+        private async Task TimerLoop(CancellationToken token)
+        {
+            var clock = Stopwatch.StartNew();
+            long due = timerInterval;
+            this.SkippedFrames = 0;
+            while (!token.IsCancellationRequested)
+            {
+                var wait = due - clock.ElapsedMilliseconds;
+                if (wait > 0)
+                {
+                    try { await Task.Delay((int)wait, token); }
+                    catch (TaskCanceledException) { break; }
+                }
+
+                long missed = (clock.ElapsedMilliseconds - due) / timerInterval;
+                this.SkippedFrames = (int)missed;
+                due += (missed + 1) * timerInterval;
+                try
+                {
+                    await this.TimerTick();
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(this.GetType().Name + " tick: " + e);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stops the ticks and keeps every resource.
+        /// </summary>
+        public virtual void Pause()
+        {
+            lock (this.timerLock)
+            {
+                this.timer?.Cancel();
+                this.timer = null;
+            }
+        }
+
+        /// <summary>
+        /// Restarts the ticks only when they had been started and not stopped.
+        /// </summary>
+        public virtual void Resume()
+        {
+            lock (this.timerLock)
+            {
+                if (this.timerStarted && !this.stopped) this.RunTimer();
+            }
+        }
+
+        /// <summary>
+        /// Ends the ticks for good; a Resume after it does nothing.
+        /// </summary>
+        public virtual void Stop()
+        {
+            lock (this.timerLock)
+            {
+                this.stopped = true;
+                this.timer?.Cancel();
+                this.timer = null;
+            }
+        }
+
+        protected bool IsStopped
+        {
+            get { return this.stopped; }
         }
 
         /// <summary>
