@@ -19,8 +19,10 @@ namespace Windows.UI.Xaml.Controls
     public class Page : UserControl
     {
         public NavigationCacheMode NavigationCacheMode { get; set; }
-        protected internal virtual void OnNavigatedTo(NavigationEventArgs e) { }
-        protected internal virtual void OnNavigatedFrom(NavigationEventArgs e) { }
+        protected virtual void OnNavigatedTo(NavigationEventArgs e) { }
+        protected virtual void OnNavigatedFrom(NavigationEventArgs e) { }
+        internal void RaiseNavigatedTo(NavigationEventArgs e) => OnNavigatedTo(e);
+        internal void RaiseNavigatedFrom(NavigationEventArgs e) => OnNavigatedFrom(e);
     }
 
     /// <summary>Shows one page at a time, keeps the back stack and the pages whose NavigationCacheMode asks.</summary>
@@ -59,15 +61,19 @@ namespace Windows.UI.Xaml.Controls
             Content = page;
             this.parameter = parameter;
             var args = new NavigationEventArgs(mode, parameter, type);
-            old?.OnNavigatedFrom(args);
+            old?.RaiseNavigatedFrom(args);
             Console.WriteLine("navigated: " + type.FullName);
-            page.OnNavigatedTo(args);
+            page.RaiseNavigatedTo(args);
         }
     }
 
     public class Grid : FrameworkElement { }
 
-    public class SwapChainPanel : Grid { }
+    public class SwapChainPanel : Grid
+    {
+        /// <summary>Host side: counts the frames of the swap chain a renderer stand-in shows on this panel.</summary>
+        internal FrameCounter Frames { get; set; }
+    }
 
     public class GridView : Control { }
 
