@@ -59,7 +59,7 @@ namespace Obdera.Common
             return (Microsoft.Graphics.Canvas.Numerics.Vector2)new Vector2(x, y);
         }
 
-        public static object GetColorForShader(Color color)
+        public static object GetColorForShader(this Color color)
         {
             // Shader colour inputs take channels scaled to 0-1; alpha is dropped.
             return (Microsoft.Graphics.Canvas.Numerics.Vector3)new Vector3(color.R / 255.0f, color.G / 255.0f, color.B / 255.0f);

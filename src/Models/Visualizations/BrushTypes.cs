@@ -11,15 +11,16 @@ namespace Obdera.Models.Visualizations
     }
 
     /// <summary>
-    /// Colouring of the lasers-style visualizations.
+    /// Colouring of the lasers-style visualizations. One rotating colour is called Single, Rainbow or
+    /// Rotating by the visualizations that use it.
     /// </summary>
     public enum LasersBrushType
     {
         Single,
         Multiple,
-        Rainbow,
-        Rotating,
-        Custom
+        Custom,
+        Rainbow = Single,
+        Rotating = Single
     }
 
     /// <summary>
