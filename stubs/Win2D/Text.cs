@@ -1,18 +1,22 @@
 // Stand-in renderer for Win2D's Microsoft.Graphics.Canvas.Text and .UI.Xaml: text formats and layouts keep their
-// settings and give estimated bounds; the image source only hands out drawing sessions.
+// settings and give estimated bounds; the image source only hands out drawing sessions; the swap chain panel
+// shows a swap chain, whose presented frames the host trace counts.
 using System;
 using System.Linq;
 using Windows.Foundation;
 using Windows.UI;
+using Windows.UI.Text;
+using Windows.UI.Xaml.Controls;
 
 namespace Microsoft.Graphics.Canvas.Text
 {
-    public enum CanvasWordWrapping { NoWrap = 1 }
+    public enum CanvasWordWrapping { Wrap = 0, NoWrap = 1 }
 
     public sealed class CanvasTextFormat : IDisposable
     {
         public float FontSize { get; set; } = 20;
         public string FontFamily { get; set; } = "Segoe UI";
+        public FontWeight FontWeight { get; set; } = new FontWeight { Weight = 400 };
         public CanvasWordWrapping WordWrapping { get; set; }
         public void Dispose() { }
     }
@@ -36,8 +40,28 @@ namespace Microsoft.Graphics.Canvas.UI.Xaml
 {
     public sealed class CanvasImageSource
     {
-        public CanvasImageSource(ICanvasResourceCreator resourceCreator, float width, float height, float dpi) { }
+        readonly CanvasDevice device;
 
-        public CanvasDrawingSession CreateDrawingSession(Color clearColor) => new CanvasDrawingSession();
+        public CanvasImageSource(ICanvasResourceCreator resourceCreator, float width, float height, float dpi)
+        {
+            device = resourceCreator.Device;
+        }
+
+        public CanvasDrawingSession CreateDrawingSession(Color clearColor) => new CanvasDrawingSession(device);
+    }
+
+    public sealed class CanvasSwapChainPanel : SwapChainPanel
+    {
+        CanvasSwapChain swapChain;
+
+        public CanvasSwapChain SwapChain
+        {
+            get { return swapChain; }
+            set
+            {
+                swapChain = value;
+                Frames = value?.Frames;
+            }
+        }
     }
 }
