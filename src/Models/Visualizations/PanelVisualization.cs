@@ -141,7 +141,7 @@ namespace Obdera.Models.Visualizations
         {
             // 512 samples feed both the 512-point FFT and the 256-sample views (noise and raw
             // wave), which index samples[0..255] directly.
-            samples = ReadResampledSamples(youngest: 512, samplingRate: 32000);
+            samples = ReadResampledSamples(512, 32000);
             if (samples != null && samples.Length > 0)
             {
                 double normMultiplier = samples.Max(x => x.Magnitude);
