@@ -15,12 +15,8 @@ namespace Microsoft.Graphics.Canvas.Brushes
 
     public sealed class CanvasSolidColorBrush : ICanvasBrush
     {
-        public CanvasSolidColorBrush(ICanvasResourceCreator resourceCreator, Color color)
-        {
-            Color = color;
-        }
+        public CanvasSolidColorBrush(ICanvasResourceCreator resourceCreator, Color color) { }
 
-        public Color Color { get; set; }
         public void Dispose() { }
     }
 
@@ -42,15 +38,9 @@ namespace Microsoft.Graphics.Canvas.Brushes
 
     public sealed class CanvasRadialGradientBrush : ICanvasBrush
     {
-        public CanvasRadialGradientBrush(ICanvasResourceCreator resourceCreator, Color startColor, Color endColor)
-            : this(resourceCreator, new[] { new CanvasGradientStop { Color = startColor, Position = 0 }, new CanvasGradientStop { Color = endColor, Position = 1 } }) { }
+        public CanvasRadialGradientBrush(ICanvasResourceCreator resourceCreator, Color startColor, Color endColor) { }
+        public CanvasRadialGradientBrush(ICanvasResourceCreator resourceCreator, CanvasGradientStop[] gradientStops) { }
 
-        public CanvasRadialGradientBrush(ICanvasResourceCreator resourceCreator, CanvasGradientStop[] gradientStops)
-        {
-            Stops = (CanvasGradientStop[])gradientStops.Clone();
-        }
-
-        public CanvasGradientStop[] Stops { get; }
         public Vector2 Center { get; set; }
         public float RadiusX { get; set; }
         public float RadiusY { get; set; }
@@ -60,12 +50,8 @@ namespace Microsoft.Graphics.Canvas.Brushes
 
     public sealed class CanvasImageBrush : ICanvasBrush
     {
-        public CanvasImageBrush(ICanvasResourceCreator resourceCreator, ICanvasImage image)
-        {
-            Image = image;
-        }
+        public CanvasImageBrush(ICanvasResourceCreator resourceCreator, ICanvasImage image) { }
 
-        public ICanvasImage Image { get; set; }
         public CanvasEdgeBehavior ExtendX { get; set; }
         public CanvasEdgeBehavior ExtendY { get; set; }
         public CanvasImageInterpolation Interpolation { get; set; }

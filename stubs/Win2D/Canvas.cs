@@ -39,14 +39,9 @@ namespace Microsoft.Graphics.Canvas
 
         public CanvasDevice() { }
 
-        public CanvasDevice(bool forceSoftwareRenderer)
-        {
-            ForceSoftwareRenderer = forceSoftwareRenderer;
-        }
+        public CanvasDevice(bool forceSoftwareRenderer) { }
 
         public static CanvasDevice GetSharedDevice() => shared;
-
-        public bool ForceSoftwareRenderer { get; }
 
         CanvasDevice ICanvasResourceCreator.Device => this;
 
@@ -68,13 +63,11 @@ namespace Microsoft.Graphics.Canvas
             CheckSize(width, height);
             Device = resourceCreator.Device;
             Size = new Size(width, height);
-            Dpi = dpi;
             Frames = new FrameCounter("Win2D", width, height);
         }
 
         public CanvasDevice Device { get; }
         public Size Size { get; private set; }
-        public float Dpi { get; }
 
         public CanvasDrawingSession CreateDrawingSession(Color clearColor)
         {

@@ -7,13 +7,13 @@ namespace Microsoft.Graphics.Canvas.Geometry
 {
     public enum CanvasFigureLoop { Open = 0, Closed = 1 }
 
-    public enum CanvasFilledRegionDetermination { Alternate = 0, Winding = 1 }
+    public enum CanvasFilledRegionDetermination { Winding = 1 }
 
-    public enum CanvasGeometryCombine { Union = 0, Intersect = 1, Xor = 2, Exclude = 3 }
+    public enum CanvasGeometryCombine { Xor = 2 }
 
-    public enum CanvasCapStyle { Flat = 0, Square = 1, Round = 2, Triangle = 3 }
+    public enum CanvasCapStyle { Round = 2 }
 
-    public enum CanvasDashStyle { Solid = 0, Dash = 1 }
+    public enum CanvasDashStyle { Dash = 1 }
 
     public sealed class CanvasPathBuilder : IDisposable
     {

@@ -10,7 +10,7 @@ using Windows.UI.Xaml.Controls;
 
 namespace Microsoft.Graphics.Canvas.Text
 {
-    public enum CanvasWordWrapping { Wrap = 0, NoWrap = 1 }
+    public enum CanvasWordWrapping { NoWrap = 1 }
 
     public sealed class CanvasTextFormat : IDisposable
     {

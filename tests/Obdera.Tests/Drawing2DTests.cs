@@ -137,7 +137,7 @@ namespace Obdera.Tests
                     picture.TryDraw(ds, 100, 100);
                 picture.Close();
 
-                // The folder's first image is the GIF, which is loaded as an animation.
+                // The rotator shows the folder's first image, the GIF.
                 settings.BackgroundFolderPath = folder;
                 settings.BackgroundType = BackgroundType.Folder;
                 var rotated = new CustomBackground(device);
