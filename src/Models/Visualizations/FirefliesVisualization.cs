@@ -45,7 +45,7 @@ namespace Obdera.Models.Visualizations
             // needs to sample spectrumLength * multiplier * 2 values
             FFT = new FFT(spectrumLength * samplesPerMag * 2);
             noise = GenerateNoise();
-            pixelShader = new PixelShaderEffect(DXUtils.Tools.ReadData("Visual-resources/Fireflies/Fireflies.fxo"));
+            pixelShader = new PixelShaderEffect(Common.DXUtils.Tools.ReadData("Visual-resources/Fireflies/Fireflies.fxo"));
             pixelShader.Properties["bounds"] = Utilities.GetVector2ForShader(Width, Height);
             renderMode = DetermineRenderMode(pixelShader);
             customBackground = new CustomBackground(SwapChain.Device);
