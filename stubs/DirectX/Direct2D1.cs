@@ -31,6 +31,24 @@ namespace SharpDX.Direct2D1
         None = 0,
     }
 
+    public enum CapStyle
+    {
+        Round = 2,
+    }
+
+    /// <summary>Stands only as the target of an alias the code declares.</summary>
+    [System.Flags]
+    public enum FilterFlags
+    {
+        None = 0,
+    }
+
+    public struct StrokeStyleProperties
+    {
+        public CapStyle StartCap;
+        public CapStyle EndCap;
+    }
+
     public struct PixelFormat
     {
         public DXGI.Format Format;
@@ -76,8 +94,21 @@ namespace SharpDX.Direct2D1
         }
     }
 
+    public class Factory : ComObject
+    {
+    }
+
     public abstract class Image : ComObject
     {
+        /// <summary>The factory the image's device belongs to.</summary>
+        public Factory Factory { get; } = new Factory();
+    }
+
+    public class StrokeStyle : ComObject
+    {
+        public StrokeStyle(Factory factory, StrokeStyleProperties properties)
+        {
+        }
     }
 
     public class Bitmap : Image
@@ -142,6 +173,10 @@ namespace SharpDX.Direct2D1
         }
 
         public void FillRectangle(RawRectangleF rect, Brush brush)
+        {
+        }
+
+        public void DrawLine(RawVector2 point0, RawVector2 point1, Brush brush, float strokeWidth, StrokeStyle strokeStyle)
         {
         }
     }

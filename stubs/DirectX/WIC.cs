@@ -14,9 +14,14 @@ namespace SharpDX.WIC
     public static class PixelFormat
     {
         public static readonly Guid Format32bppPBGRA = new Guid("6fddc324-4e03-4bfe-b185-3d77768dc910");
+        public static readonly Guid Format32bppPRGBA = new Guid("3cc4a650-a527-4d37-a916-3142c7ebedba");
     }
 
     public class ImagingFactory : ComObject
+    {
+    }
+
+    public class ImagingFactory2 : ImagingFactory
     {
     }
 
@@ -66,16 +71,33 @@ namespace SharpDX.WIC
     public class BitmapDecoder : ComObject
     {
         internal static readonly ResultDescriptor ComponentNotFound = new ResultDescriptor(unchecked((int)0x88982F50), "SharpDX.WIC", "WINCODEC_ERR_COMPONENTNOTFOUND", "ComponentNotFound", "The component cannot be found.");
+        internal static readonly ResultDescriptor FileNotFound = new ResultDescriptor(unchecked((int)0x80070002), "General", "ERROR_FILE_NOT_FOUND", "FileNotFound", "The system cannot find the file specified.");
         internal static readonly ResultDescriptor PropertyNotFound = new ResultDescriptor(unchecked((int)0x88982F40), "SharpDX.WIC", "WINCODEC_ERR_PROPERTYNOTFOUND", "PropertyNotFound", "The property cannot be found.");
 
         readonly List<BitmapFrameDecode> frames = new List<BitmapFrameDecode>();
 
         /// <summary>Reads the stream's header; a stream in no known image format fails as WIC does.</summary>
         public BitmapDecoder(ImagingFactory factory, Stream stream, DecodeOptions options)
+            : this(ReadAll(stream))
+        {
+        }
+
+        /// <summary>Reads the file's header (a relative name is taken from the current folder); a missing file fails as WIC does.</summary>
+        public BitmapDecoder(ImagingFactory factory, string filename, DecodeOptions options)
+            : this(File.Exists(filename) ? File.ReadAllBytes(filename) : throw new SharpDXException(FileNotFound))
+        {
+        }
+
+        private static byte[] ReadAll(Stream stream)
         {
             var data = new MemoryStream();
             stream.CopyTo(data);
-            var header = Windows.Graphics.Imaging.ImageHeader.Read(data.ToArray());
+            return data.ToArray();
+        }
+
+        private BitmapDecoder(byte[] data)
+        {
+            var header = Windows.Graphics.Imaging.ImageHeader.Read(data);
             if (header != null)
                 foreach (var frame in header.Frames)
                 {

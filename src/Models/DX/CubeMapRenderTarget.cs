@@ -3,6 +3,7 @@ using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using System;
+using Device = SharpDX.Direct3D11.Device;
 
 namespace Obdera.Models.DX
 {

@@ -1,5 +1,6 @@
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
+using Device = SharpDX.Direct3D11.Device;
 
 namespace Obdera.Models.DX
 {

@@ -2,6 +2,7 @@ using SharpDX;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using System;
+using Device = SharpDX.Direct3D11.Device;
 
 namespace Obdera.Models.DX
 {
