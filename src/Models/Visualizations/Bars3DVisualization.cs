@@ -10,6 +10,7 @@ using System;
 using System.Threading.Tasks;
 using Windows.Graphics.Display;
 using Windows.UI.Core;
+using Utilities = SharpDX.Utilities;
 
 namespace Obdera.Models.Visualizations
 {

@@ -15,6 +15,7 @@ using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using Buffer = SharpDX.Direct3D11.Buffer;
 using Vector3 = SharpDX.Vector3;
+using Utilities = SharpDX.Utilities;
 
 namespace Obdera.Models.Visualizations
 {

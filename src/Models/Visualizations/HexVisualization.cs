@@ -13,6 +13,7 @@ namespace Obdera.Models.Visualizations
     using System.Threading.Tasks;
     using Windows.Storage;
     using DW = SharpDX.DirectWrite;
+    using Vector3 = SharpDX.Vector3;
 
     /// <summary>
     /// Renders 512 hexagonal columns in 32 rows of 16 that scroll toward the camera. Each column's

@@ -11,6 +11,9 @@ using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 using Windows.UI.Core;
+using Utilities = Obdera.Common.Utilities;
+using Vector2 = SharpDX.Vector2;
+using Vector3 = SharpDX.Vector3;
 
 namespace Obdera.Models.Visualizations
 {

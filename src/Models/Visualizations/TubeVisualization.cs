@@ -12,6 +12,9 @@ using System.Threading.Tasks;
 using Obdera.Models.DX;
 using Windows.UI.Core;
 using Buffer = SharpDX.Direct3D11.Buffer;
+using Utilities = SharpDX.Utilities;
+using Vector2 = SharpDX.Vector2;
+using Vector3 = SharpDX.Vector3;
 
 namespace Obdera.Models.Visualizations
 {

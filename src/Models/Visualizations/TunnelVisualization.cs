@@ -11,6 +11,7 @@ using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using Device = SharpDX.Direct3D11.Device;
 using Obdera.Models.Visualizations.Tunnel.ConstantBuffers;
+using Utilities = SharpDX.Utilities;
 
 namespace Obdera.Models.Visualizations
 {

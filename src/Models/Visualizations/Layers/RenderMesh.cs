@@ -6,6 +6,7 @@ namespace Obdera.Models.Visualizations.Layers
     using SharpDX.Direct3D11;
     using SharpDX.DXGI;
     using Buffer = SharpDX.Direct3D11.Buffer;
+    using Device = SharpDX.Direct3D11.Device;
 
     /// <summary>
     /// Indexed triangle mesh whose vertices are uploaded again on every Apply. The index buffer is

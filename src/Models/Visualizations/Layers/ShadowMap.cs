@@ -5,6 +5,7 @@ namespace Obdera.Models.Visualizations.Layers
     using SharpDX.Direct3D;
     using SharpDX.Direct3D11;
     using SharpDX.DXGI;
+    using Device = SharpDX.Direct3D11.Device;
 
     /// <summary>
     /// Depth-only render target for the shadow pass. The depth it writes can then be sampled
