@@ -152,7 +152,7 @@ namespace Obdera.Models.Visualizations
             }
             Complex[] result = this.FFT.fft(samples);
 
-            double dampingRatio = Obdera.Settings.Current.IsCustomDampingRatio ? Obdera.Settings.Current.DampingRatio : 0.85;
+            double dampingRatio = Obdera.Models.Settings.Current.IsCustomDampingRatio ? Obdera.Models.Settings.Current.DampingRatio : 0.85;
             if (SkippedFrames > 0)
             {
                 // Makes up for frames that did not run. For example, 0.85 with 2 skipped frames
