@@ -9,7 +9,6 @@ namespace SharpDX.Direct3D11
     [Flags]
     public enum DeviceCreationFlags
     {
-        None = 0,
         BgraSupport = 32,
     }
 
@@ -182,8 +181,6 @@ namespace SharpDX.Direct3D11
         public ResourceUsage Usage;
         public BindFlags BindFlags;
         public CpuAccessFlags CpuAccessFlags;
-        public ResourceOptionFlags OptionFlags;
-        public int StructureByteStride;
     }
 
     public class Buffer : Resource
@@ -200,14 +197,14 @@ namespace SharpDX.Direct3D11
         }
 
         public Buffer(Device device, int sizeInBytes, ResourceUsage usage, BindFlags bindFlags, CpuAccessFlags accessFlags, ResourceOptionFlags optionFlags, int structureByteStride)
-            : this(device, new BufferDescription { SizeInBytes = sizeInBytes, Usage = usage, BindFlags = bindFlags, CpuAccessFlags = accessFlags, OptionFlags = optionFlags, StructureByteStride = structureByteStride })
+            : this(device, new BufferDescription { SizeInBytes = sizeInBytes, Usage = usage, BindFlags = bindFlags, CpuAccessFlags = accessFlags })
         {
         }
 
         public BufferDescription Description { get; }
 
-        /// <summary>The buffer's contents: as many bytes as its size.</summary>
-        internal IntPtr Memory => memory;
+        /// <summary>The buffer's contents: as many bytes as its size; none once it is released.</summary>
+        internal IntPtr Memory => memory != IntPtr.Zero ? memory : throw new ObjectDisposedException(nameof(Buffer));
 
         public static Buffer Create<T>(Device device, BindFlags bindFlags, T[] data) where T : struct
         {
@@ -416,10 +413,7 @@ namespace SharpDX.Direct3D11
     {
         public InputLayout(Device device, byte[] shaderBytecode, InputElement[] elements)
         {
-            Elements = elements;
         }
-
-        internal InputElement[] Elements { get; }
     }
 
     public struct VertexBufferBinding
