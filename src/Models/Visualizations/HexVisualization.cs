@@ -13,6 +13,7 @@ namespace Obdera.Models.Visualizations
     using System.Threading.Tasks;
     using Windows.Storage;
     using DW = SharpDX.DirectWrite;
+    using Vector3 = SharpDX.Vector3;
 
     /// <summary>
     /// Renders 512 hexagonal columns in 32 rows of 16 that scroll toward the camera. Each column's
@@ -151,7 +152,7 @@ namespace Obdera.Models.Visualizations
             }
             Complex[] result = this.FFT.fft(samples);
 
-            double dampingRatio = Obdera.Settings.Current.IsCustomDampingRatio ? Obdera.Settings.Current.DampingRatio : 0.85;
+            double dampingRatio = Obdera.Models.Settings.Current.IsCustomDampingRatio ? Obdera.Models.Settings.Current.DampingRatio : 0.85;
             if (SkippedFrames > 0)
             {
                 // Makes up for frames that did not run. For example, 0.85 with 2 skipped frames
