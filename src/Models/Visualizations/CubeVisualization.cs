@@ -10,6 +10,7 @@ using Obdera.Models.Visualizations.Cube.ConstantBuffers;
 using Obdera.Models.DX;
 using Obdera.Views.Params;
 using SharpDX.DXGI;
+using Utilities = SharpDX.Utilities;
 
 namespace Obdera.Models.Visualizations
 {
@@ -343,7 +344,7 @@ namespace Obdera.Models.Visualizations
                 Color.Black);
 
             // The background is drawn before the depth clear, so it never occludes the scene.
-            customBackground.TryDraw(this.Width, this.Height, doClearRenderTarget: true);
+            customBackground.TryDraw(this.Width, this.Height, isDark: true);
 
             this.deviceContext.ClearDepthStencilView(
                 depthStencilView,

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Windows.UI.Core;
 using Obdera.Common;
 using Obdera.Models.DX;
-using Obdera.Models.Media;
 using Obdera.Models.Visualizations.Cube;
 using Obdera.Models.Visualizations.Cube.ConstantBuffers;
 using Obdera.Models.Visualizations.Sparkles;
@@ -16,6 +15,8 @@ using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using Device = SharpDX.Direct3D11.Device;
 using DeviceContext = SharpDX.Direct3D11.DeviceContext;
+using Vector2 = SharpDX.Vector2;
+using Vector3 = SharpDX.Vector3;
 using FilterFlags = SharpDX.Direct2D1.FilterFlags;
 
 
@@ -708,7 +709,7 @@ namespace Obdera.Models.Visualizations
             Matrix modelViewProjection = model * camera.ViewMatrix * camera.Projection;
 
             // Buffer
-            var perFrame = new PerFrame(modelViewProjection);
+            var perFrame = new Sparkles.ConstantBuffers.PerFrame(modelViewProjection);
             deviceContext.UpdateSubresource(ref perFrame, shader.PerFrameBuffer);
 
             // Shader

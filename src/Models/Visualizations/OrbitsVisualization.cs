@@ -1,7 +1,6 @@
 using Obdera.Common;
 using Obdera.Models.DX;
 using Obdera.Models.Visualizations.Orbits;
-using Obdera.Models.Visualizations.Orbits.ConstantBuffers;
 using System;
 using System.Linq;
 using System.Numerics;
@@ -11,9 +10,10 @@ using Windows.UI.Core;
 using SharpDX;
 using SharpDX.Direct3D11;
 using Obdera.Models.Visualizations.Cube;
-using Obdera.Models.Visualizations.Orbits.ShaderResources;
 using Obdera.Models.Visualizations.Cube.ConstantBuffers;
 using Obdera.Models.Visualizations.Cube.ShaderResources;
+using Vector2 = SharpDX.Vector2;
+using Vector3 = SharpDX.Vector3;
 
 namespace Obdera.Models.Visualizations
 {
@@ -369,7 +369,7 @@ namespace Obdera.Models.Visualizations
         private void InitContextResources()
         {
             // The aspect ratio comes from the current size, so this must rerun on every resize.
-            this.camera.Projection = Matrix.PerspectiveFovLH(MathUtil.PiOverThree, Width / Height, 0.01f, 1000f);
+            this.camera.Projection = Matrix.PerspectiveFovLH(MathUtil.Pi / 3, Width / Height, 0.01f, 1000f);
 
             this.depthStencilView = DepthHelper.CreateDepthStencilView(device, SwapChain.Description, this.backBufferTexture.Description);
 

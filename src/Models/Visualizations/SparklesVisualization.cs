@@ -15,6 +15,9 @@ using SharpDX.DXGI;
 using Windows.UI.Xaml;
 using Camera = Obdera.Models.DX.Camera;
 using ParticleSystem = Obdera.Models.Visualizations.Sparkles.ParticleSystem;
+using Utilities = Obdera.Common.Utilities;
+using Vector2 = SharpDX.Vector2;
+using Vector3 = SharpDX.Vector3;
 
 namespace Obdera.Models.Visualizations {
     public class SparklesVisualization : Visualization3D, IVisualization {
