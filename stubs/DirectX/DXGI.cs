@@ -18,6 +18,10 @@ namespace SharpDX.DXGI
         R24_UNorm_X8_Typeless = 46,
         D16_UNorm = 55,
         B8G8R8A8_UNorm = 87,
+        Unknown = 0,
+        BC1_UNorm = 71,
+        BC2_UNorm = 74,
+        BC3_UNorm = 77,
     }
 
     [Flags]

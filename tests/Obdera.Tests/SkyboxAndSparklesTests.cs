@@ -1,16 +1,89 @@
 using System;
+using System.IO;
 using System.Linq;
+using Obdera.Models.DX.Skybox;
 using Obdera.Models.Visualizations.Sparkles;
 using SharpDX;
+using SharpDX.Direct3D;
+using SharpDX.Direct3D11;
+using SharpDX.DXGI;
 using Xunit;
+using Device = SharpDX.Direct3D11.Device;
 
 namespace Obdera.Tests
 {
     /// <summary>
     /// The particle system of Sparkles, Stars, Oil and Nebula, and the skybox of Pillars.
     /// </summary>
+    [Collection("env")]
     public class SkyboxAndSparklesTests
     {
+        private readonly string folder;
+
+        public SkyboxAndSparklesTests()
+        {
+            folder = Path.Combine(Path.GetTempPath(), "obdera-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("STUB_APPDATA", folder);
+        }
+
+        /// <summary>
+        /// A 4×4 .dds with one mip level: a DXT1 cube map with the DX10 header, or a plain 2D one.
+        /// </summary>
+        private string WriteDds(string name, bool cube, int dataBytes)
+        {
+            var header = new byte[148];
+            BitConverter.GetBytes(0x20534444).CopyTo(header, 0);
+            BitConverter.GetBytes(124).CopyTo(header, 4);
+            BitConverter.GetBytes(4).CopyTo(header, 12);
+            BitConverter.GetBytes(4).CopyTo(header, 16);
+            BitConverter.GetBytes(1).CopyTo(header, 28);
+            BitConverter.GetBytes(0x4).CopyTo(header, 80);
+            BitConverter.GetBytes(0x30315844).CopyTo(header, 84);
+            BitConverter.GetBytes((int)Format.BC1_UNorm).CopyTo(header, 128);
+            BitConverter.GetBytes(cube ? 0x4 : 0).CopyTo(header, 136);
+            BitConverter.GetBytes(1).CopyTo(header, 140);
+            var path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, header.Concat(new byte[dataBytes]).ToArray());
+            return path;
+        }
+
+        [Fact]
+        public void SkyboxLoadsTheAppsAndAUsersDdsAndNoTextureFromAFileItCannotRead()
+        {
+            var device = new Device(DriverType.Hardware, DeviceCreationFlags.BgraSupport);
+
+            using (var app = new Skybox(device, "Visual-resources/Pillars/Skybox.dds"))
+            {
+                var texture = (Texture2D)app.TextureView.Resource;
+                Assert.Equal(6, texture.Description.ArraySize);
+                Assert.Equal(Format.B8G8R8A8_UNorm, texture.Description.Format);
+            }
+            using (var user = new Skybox(device, WriteDds("sky.dds", true, 6 * 8)))
+            {
+                var texture = (Texture2D)user.TextureView.Resource;
+                Assert.Equal(ResourceOptionFlags.TextureCube, texture.Description.OptionFlags);
+                Assert.Equal(Format.BC1_UNorm, texture.Description.Format);
+            }
+
+            File.WriteAllBytes(Path.Combine(folder, "picture.dds"), File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Visual-resources/Cube/tex1.png")));
+            var unreadable = new[]
+            {
+                Path.Combine(folder, "missing.dds"),
+                "",
+                Path.Combine(folder, "picture.dds"),
+                WriteDds("flat.dds", false, 8),
+                WriteDds("short.dds", true, 5 * 8)
+            };
+            foreach (var fileName in unreadable)
+            {
+                using (var skybox = new Skybox(device, fileName))
+                {
+                    Assert.Null(skybox.TextureView);
+                }
+            }
+        }
+
         /// <summary>
         /// Runs one Update as if <paramref name="seconds"/> had passed since the previous one.
         /// </summary>
