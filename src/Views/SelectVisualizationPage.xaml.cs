@@ -26,6 +26,13 @@ namespace Obdera.Views
             base.OnNavigatedTo(e);
 
             (DataContext as SelectVisualizationPageViewModel).OnNavigatedTo(e);
+            // The current visualization is shown dimmed.
+            selectionOpacity.SelectedType = (DataContext as SelectVisualizationPageViewModel).SelectedTypeName;
+        }
+
+        private void VisualizationsGridView_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            (DataContext as SelectVisualizationPageViewModel).SelectCommand.Execute(e);
         }
 
         private void VisualizationsGridView_RightTapped(object sender, RightTappedRoutedEventArgs e)

@@ -2,6 +2,7 @@
 // element types the XAML files name) and .Primitives. Layout and drawing are not rebuilt.
 using System;
 using System.Collections.Generic;
+using Windows.Foundation;
 using Windows.UI.Xaml.Controls.Primitives;
 using Windows.UI.Xaml.Navigation;
 
@@ -64,6 +65,8 @@ namespace Windows.UI.Xaml.Controls
             old?.RaiseNavigatedFrom(args);
             Console.WriteLine("navigated: " + type.FullName);
             page.RaiseNavigatedTo(args);
+            // The layout pass that follows gives the page the window's size.
+            page.Arrange(new Size(Window.Current.Bounds.Width, Window.Current.Bounds.Height));
         }
     }
 
@@ -75,11 +78,25 @@ namespace Windows.UI.Xaml.Controls
         internal FrameCounter Frames { get; set; }
     }
 
-    public class GridView : Control { }
+    public delegate void ItemClickEventHandler(object sender, ItemClickEventArgs e);
+
+    public class GridView : Control
+    {
+        public event ItemClickEventHandler ItemClick;
+    }
 
     public sealed class ItemClickEventArgs : RoutedEventArgs
     {
         public object ClickedItem { get; internal set; }
+    }
+
+    public class Button : ButtonBase { }
+
+    public sealed class AppBarButton : Button { }
+
+    public sealed class HyperlinkButton : ButtonBase
+    {
+        public Uri NavigateUri { get; set; }
     }
 
     public class MenuFlyout : FlyoutBase { }
@@ -92,6 +109,11 @@ namespace Windows.UI.Xaml.Controls
 
 namespace Windows.UI.Xaml.Controls.Primitives
 {
+    public class ButtonBase : ContentControl
+    {
+        public event RoutedEventHandler Click;
+    }
+
     public abstract class FlyoutBase : DependencyObject
     {
         /// <summary>Nothing is drawn, so the flyout opens nowhere.</summary>

@@ -16,6 +16,7 @@ namespace Windows.UI.Xaml
     public delegate void SuspendingEventHandler(object sender, SuspendingEventArgs e);
     public delegate void WindowVisibilityChangedEventHandler(object sender, VisibilityChangedEventArgs e);
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
 
     public sealed class ApplicationInitializationCallbackParams
     {
@@ -87,12 +88,25 @@ namespace Windows.UI.Xaml
     public class UIElement : DependencyObject
     {
         public event Input.RightTappedEventHandler RightTapped;
+        public event Input.TappedEventHandler Tapped;
+        public event Input.ManipulationCompletedEventHandler ManipulationCompleted;
     }
 
     public class FrameworkElement : UIElement
     {
+        private Size size;
+
         public object DataContext { get; set; }
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
+        public event SizeChangedEventHandler SizeChanged;
+
+        /// <summary>Layout: gives the element its size and raises SizeChanged when the size changed.</summary>
+        internal void Arrange(Size newSize)
+        {
+            if (newSize.Width == size.Width && newSize.Height == size.Height) return;
+            size = newSize;
+            SizeChanged?.Invoke(this, new SizeChangedEventArgs { NewSize = newSize, OriginalSource = this });
+        }
     }
 
     public enum Visibility { Visible, Collapsed }
@@ -121,7 +135,12 @@ namespace Windows.UI.Xaml.Input
 {
     public delegate void RightTappedEventHandler(object sender, RightTappedRoutedEventArgs e);
 
+    public delegate void TappedEventHandler(object sender, TappedRoutedEventArgs e);
+    public delegate void ManipulationCompletedEventHandler(object sender, ManipulationCompletedRoutedEventArgs e);
+
     public sealed class RightTappedRoutedEventArgs : RoutedEventArgs { }
+
+    public sealed class TappedRoutedEventArgs : RoutedEventArgs { }
 
     public sealed class ManipulationCompletedRoutedEventArgs : RoutedEventArgs
     {
