@@ -24,10 +24,12 @@ namespace Windows.UI.Core
         public CoreDispatcher Dispatcher { get; } = new CoreDispatcher();
     }
 
-    /// <summary>Runs handlers in order on the UI thread; where no loop runs (tests) it runs them at once.</summary>
+    /// <summary>Runs handlers in order on the UI thread; where no loop runs (tests) it runs them at once, one at a
+    /// time as the one UI thread would.</summary>
     public sealed class CoreDispatcher
     {
         private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        private readonly object inline = new object();
         private Thread thread;
 
         internal CoreDispatcher() { }
@@ -38,7 +40,7 @@ namespace Windows.UI.Core
         {
             if (thread == null)
             {
-                agileCallback();
+                lock (inline) agileCallback();
                 return Task.CompletedTask.AsAsyncAction();
             }
             var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
