@@ -353,6 +353,38 @@ namespace Obdera.Tests
         }
 
         [Fact]
+        public void ShuffleShowsThePickedFolderInTurn_ElseItsOwnImages()
+        {
+            var images = typeof(ShuffleVisualization).GetField("shuffleImages", BindingFlags.Instance | BindingFlags.NonPublic);
+            var index = typeof(ShuffleVisualization).GetField("imageIndex", BindingFlags.Instance | BindingFlags.NonPublic);
+            var own = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Visual-resources", "Shuffle", "background"));
+            var folder = Path.Combine(app.Folder, "shuffle");
+            Directory.CreateDirectory(folder);
+            for (int i = 0; i < 3; i++)
+                File.Copy(own[i % own.Length], Path.Combine(folder, i + ".png"), true);
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "");
+
+            foreach (var custom in new[] { false, true })
+            {
+                new ShuffleParams { IsCustomFolder = custom, FolderPath = folder, ImagePeriod = 50 };
+                var shuffle = new ShuffleVisualization();
+                Ui(() => shuffle.Start(480, 800));
+                try
+                {
+                    var expected = custom ? 3 : own.Length;
+                    Assert.True(SpinWait.SpinUntil(() => (images.GetValue(shuffle) as System.Collections.ICollection)?.Count == expected, 3000));
+                    var shown = new HashSet<int>();
+                    SpinWait.SpinUntil(() => shown.Add((int)index.GetValue(shuffle) % expected) && shown.Count == expected, 3000);
+                    Assert.Equal(expected, shown.Count);
+                }
+                finally
+                {
+                    Ui(() => shuffle.Stop());
+                }
+            }
+        }
+
+        [Fact]
         public void AboutShowsTheVersion_AndBuyingPremiumStaysUnpaid()
         {
             Ui(() => vm.OpenAboutCommand.Execute(null));
