@@ -26,10 +26,7 @@ namespace Windows.Foundation
         public double Left => X;
         public double Top => Y;
         public double Right => X + Width;
-        public double Bottom => Y + Height;
     }
-
-    public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
 
     public enum AsyncStatus { Started, Completed, Canceled, Error }
 

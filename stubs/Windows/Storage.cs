@@ -16,8 +16,6 @@ namespace Windows.Storage
 {
     public enum CreationCollisionOption { GenerateUniqueName, ReplaceExisting, FailIfExists, OpenIfExists }
 
-    public enum FileAccessMode { Read, ReadWrite }
-
     public interface IStorageItem
     {
         string Path { get; }

@@ -34,8 +34,6 @@ namespace Windows.UI.Core
 
         internal CoreDispatcher() { }
 
-        public bool HasThreadAccess => thread == null || thread == Thread.CurrentThread;
-
         public IAsyncAction RunAsync(CoreDispatcherPriority priority, DispatchedHandler agileCallback)
         {
             if (thread == null)

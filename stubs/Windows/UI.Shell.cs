@@ -38,12 +38,8 @@ namespace Windows.Phone.UI.Input
 
 namespace Windows.Graphics.Display
 {
-    public sealed class DisplayInformation
-    {
-        private static readonly DisplayInformation Current = new DisplayInformation();
-        public static DisplayInformation GetForCurrentView() => Current;
-        public float LogicalDpi => 96;
-    }
+    /// <summary>Holds the namespace, which files import without using a type from it.</summary>
+    internal static class Placeholder { }
 }
 
 namespace Windows.Devices.Input
