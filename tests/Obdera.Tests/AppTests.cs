@@ -99,6 +99,7 @@ namespace Obdera.Tests
         {
             Settings.Current.ChangeVisualizationsEnabled = false;
             // A switch already under way ends before the next test.
+            Thread.Sleep(50);
             UI.RunAsync(() => { }).Wait();
             foreach (var name in new[] { "STUB_AUDIO_INPUT", "STUB_PICK", "STUB_DIALOG_CHOICE" })
                 Environment.SetEnvironmentVariable(name, null);
@@ -236,11 +237,13 @@ namespace Obdera.Tests
 
             Settings.Current.IsSmoothTransition = true;
             var after = VisualizationList.GetNextVisualization(next.ToString(), false, false).GetType();
-            Swipe(-0.7, 0.1);
-            Assert.IsType(next, vm.Visualization);
-            Assert.IsType(after, vm.TransitionVisualization);
-            Assert.True(SpinWait.SpinUntil(() => vm.TransitionOpacity > 0.2, 2000));
-            Assert.True(SpinWait.SpinUntil(() => vm.TransitionVisualization == null && vm.TransitionOpacity == 0, 3000));
+            double highest = 0;
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(vm.TransitionOpacity)) highest = Math.Max(highest, vm.TransitionOpacity); };
+            Type shown = null, fading = null;
+            Swipe(-0.7, 0.1, then: () => { shown = vm.Visualization.GetType(); fading = vm.TransitionVisualization?.GetType(); });
+            Assert.Equal(next, shown);
+            Assert.Equal(after, fading);
+            Assert.True(SpinWait.SpinUntil(() => vm.TransitionVisualization == null && vm.TransitionOpacity == 0 && highest > 0.9, 3000));
             Assert.IsType(after, vm.Visualization);
             Assert.IsType(after, SelectedVisualization.Load());
         }
@@ -421,14 +424,21 @@ namespace Obdera.Tests
             return new ItemClickEventArgs { ClickedItem = select.Visualizations.First(v => v.GetType() == type) };
         }
 
-        private void Swipe(double width, double height, PointerDeviceType device = PointerDeviceType.Touch)
+        /// <summary>
+        /// A swipe across the given parts of the window; then runs in the same dispatcher call, before any timer.
+        /// </summary>
+        private void Swipe(double width, double height, PointerDeviceType device = PointerDeviceType.Touch, Action then = null)
         {
             var bounds = Window.Current.Bounds;
-            Ui(() => vm.ManipulationCompletedCommand.Execute(new ManipulationCompletedRoutedEventArgs
+            Ui(() =>
             {
-                PointerDeviceType = device,
-                Cumulative = new ManipulationDelta { Translation = new Point(bounds.Width * width, bounds.Height * height) }
-            }));
+                vm.ManipulationCompletedCommand.Execute(new ManipulationCompletedRoutedEventArgs
+                {
+                    PointerDeviceType = device,
+                    Cumulative = new ManipulationDelta { Translation = new Point(bounds.Width * width, bounds.Height * height) }
+                });
+                then?.Invoke();
+            });
         }
 
         private static long Presented(IVisualization visualization)
