@@ -210,13 +210,16 @@ namespace Obdera.Tests
         public void SwitchingRunsOnItsPeriodInOrderOrAtRandom()
         {
             var expected = VisualizationList.GetNextVisualization(typeof(BarsVisualization).ToString(), false, false).GetType();
+            var shown = new List<Type>();
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(vm.Visualization)) lock (shown) shown.Add(vm.Visualization.GetType()); };
             Settings.Current.ChangeVisualizationsPeriod = TimeSpan.FromMilliseconds(300);
             Settings.Current.ChangeVisualizationsEnabled = true;
-            Assert.True(SpinWait.SpinUntil(() => vm.Visualization.GetType() == expected, 3000));
+            Assert.True(SpinWait.SpinUntil(() => { lock (shown) return shown.Count > 0; }, 3000));
+            Assert.Equal(expected, shown[0]);
 
             Settings.Current.IsChangeVisualizationsRandom = true;
             var seen = new HashSet<Type>();
-            SpinWait.SpinUntil(() => seen.Add(vm.Visualization.GetType()) && seen.Count >= 4, 5000);
+            SpinWait.SpinUntil(() => { lock (shown) { seen.UnionWith(shown.Skip(1)); return seen.Count >= 4; } }, 5000);
             Settings.Current.ChangeVisualizationsEnabled = false;
 
             Assert.True(seen.Count >= 4);
