@@ -62,10 +62,10 @@ namespace Obdera.Tests
             return condition();
         }
 
-        /// <summary>The count once the loop has settled: unchanged over 100 ms.</summary>
+        /// <summary>The count once the loop has settled (a tick under way may still end): unchanged over 100 ms.</summary>
         static async Task<long> Settled(Func<long> count)
         {
-            await Task.Delay(50);
+            await Task.Delay(200);
             long before = count();
             await Task.Delay(100);
             Assert.Equal(before, count());
