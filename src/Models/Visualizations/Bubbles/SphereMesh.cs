@@ -18,9 +18,7 @@ namespace Obdera.Models.Visualizations.Bubbles
         /// </summary>
         public SphereMesh(int vertical, int horizontal, Vector3 center, float radius, int indexShift)
         {
-            var perRing = horizontal + 1;
-            Vertices = new Vertex[(vertical + 1) * perRing];
-            Indices = new int[vertical * horizontal * 6];
+            Vertices = new Vertex[(vertical + 1) * (horizontal + 1)];
 
             var index = 0;
             for (int i = 0; i <= vertical; i++)
@@ -38,22 +36,7 @@ namespace Obdera.Models.Visualizations.Bubbles
                 }
             }
 
-            index = 0;
-            for (int i = 0; i < vertical; i++)
-            {
-                for (int j = 0; j < horizontal; j++)
-                {
-                    var bottom = indexShift + i * perRing + j;
-                    var top = bottom + perRing;
-
-                    Indices[index++] = bottom;
-                    Indices[index++] = bottom + 1;
-                    Indices[index++] = top;
-                    Indices[index++] = bottom + 1;
-                    Indices[index++] = top + 1;
-                    Indices[index++] = top;
-                }
-            }
+            Indices = Orbits.SphereMesh.CreateIndices(vertical, horizontal, indexShift);
         }
     }
 }

@@ -57,7 +57,10 @@ namespace Obdera.Models.Visualizations.Orbits
             }
         }
 
-        private static int[] CreateIndices(int vertical, int horizontal, int indexShift)
+        /// <summary>
+        /// Two triangles for each cell between neighbouring rings and columns, shifted by indexShift.
+        /// </summary>
+        internal static int[] CreateIndices(int vertical, int horizontal, int indexShift)
         {
             var indices = new int[vertical * horizontal * 6];
             var perRing = horizontal + 1;
