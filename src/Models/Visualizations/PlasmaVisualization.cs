@@ -72,6 +72,7 @@ namespace Obdera.Models.Visualizations
 
             // Initialize resources
             shadowBrush = new CanvasRadialGradientBrush(SwapChain.Device, Colors.Black, Colors.Transparent);
+            shadowBrush.Center = new Vector2(Width / 2f, Height / 2f);
 
             // Pre-generate plasma values so that not at each timer tick
             plasmaPalette = GeneratePlasmaPalette();
@@ -253,6 +254,8 @@ namespace Obdera.Models.Visualizations
                     ds.DrawLine(bottom, left, x, y, imageBrush, 4);
                 }
             }
+
+            imageBrush.Dispose();
         }
 
         private static CanvasImageBrush GenerateNoiseBrush(ICanvasResourceCreator ds)
