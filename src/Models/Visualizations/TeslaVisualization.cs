@@ -80,6 +80,9 @@ namespace Obdera.Models.Visualizations
         public override void Stop()
         {
             customBackground?.Close();
+            (teslaShader?.Source1 as IDisposable)?.Dispose();
+            teslaShader?.Dispose();
+            kaleidoscopeShader?.Dispose();
             base.Stop();
         }
 
@@ -227,7 +230,8 @@ namespace Obdera.Models.Visualizations
                 ds.Blend = CanvasBlend.Add;
 
                 // New noise is generated every frame, so the lightning shape changes on every
-                // draw.
+                // draw; the previous frame's noise is released first.
+                (teslaShader.Source1 as IDisposable)?.Dispose();
                 teslaShader.Source1 = GenerateNoise(128);
 
                 if (currentRenderState.IsMoving)
