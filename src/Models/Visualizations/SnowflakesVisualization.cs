@@ -173,6 +173,7 @@ namespace Obdera.Models.Visualizations
                         ds.DrawImage(cme);
                     }
 
+                    cme.Dispose();
                     this.snowflakeImages.Add(renderTarget);
                 }
             }
@@ -219,6 +220,9 @@ namespace Obdera.Models.Visualizations
             this.isStopRequested = true;
             // Null-conditional because Stop may be called before Start has created the background.
             this.customBackground?.Close();
+            for (int i = 0; i < this.snowflakeImages?.Count; i++)
+                this.snowflakeImages[i].Dispose();
+            this.spotImage?.Dispose();
 
             base.Stop();
         }
