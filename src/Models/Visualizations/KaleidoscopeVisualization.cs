@@ -82,6 +82,9 @@ namespace Obdera.Models.Visualizations
 
             // Null-conditional because Stop may run before Start has created the background.
             customBackground?.Close();
+            kaleidoscopeShader?.Dispose();
+            for (int i = 0; i < gems?.Length; i++)
+                gems[i].Dispose();
             
             base.Stop();
         }
@@ -198,9 +201,9 @@ namespace Obdera.Models.Visualizations
                             {
                                 for (int x = 0; x < xBlocks; x++)
                                 {
-                                    // Indexes y·3 + x, so the 4×4 grid reads bands 0..12 with
-                                    // overlapping rows, never 13–15.
-                                    float spectrumScale = (float)spectrum[y * 3 + x] * 3f;
+                                    // Indexes y·4 + x, so the 4×4 grid reads each of the 16
+                                    // bands once.
+                                    float spectrumScale = (float)spectrum[y * xBlocks + x] * 3f;
                                     var gem = gems[gemIndex++];
                                     // Nine gems cycle over 16 cells, so images repeat across the
                                     // grid.
