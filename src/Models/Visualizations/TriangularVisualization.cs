@@ -215,10 +215,14 @@ namespace Obdera.Models.Visualizations
 				Color.FromArgb(160, 0x99, 0, 0),
 			};
 			var period = parameters.ChangeColorPeriod.TotalSeconds;
-			colorRotator = new ColorRotator(parameters.UserColor, parameters.IsColorUserDefined, period, preferredColors);
+			// Alpha 160 as in Resume, so the user colour blends like the preset ones.
+			var color = Common.Utilities.AlphaColor(parameters.UserColor, 160);
+			colorRotator = new ColorRotator(color, parameters.IsColorUserDefined, period, preferredColors);
 		}
 		void GenerateNoise()
 		{
+			(noise?.Source as IDisposable)?.Dispose();
+			noise?.Dispose();
 			noise = new SaturationEffect
 			{
 				Source = new TurbulenceEffect
