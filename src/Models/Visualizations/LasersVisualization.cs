@@ -90,6 +90,7 @@ namespace Obdera.Models.Visualizations
         {
             // Null-conditional because Stop may run before Start has created the background.
             customBackground?.Close();
+            pixelShader?.Dispose();
             base.Stop();
         }
 

@@ -114,6 +114,7 @@ namespace Obdera.Models.Visualizations
         public override void Stop()
         {
             customBackground?.Close();
+            pixelShader?.Dispose();
             base.Stop();
         }
 
