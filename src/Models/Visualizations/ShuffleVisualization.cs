@@ -275,6 +275,8 @@ namespace Obdera.Models.Visualizations
         /// </summary>
         private async Task LoadImages()
         {
+            for (int i = 0; i < shuffleImages?.Count; i++)
+                shuffleImages[i].Dispose();
             shuffleImages = new List<CanvasBitmap>();
             List<Task<CanvasBitmap>> tasks = new List<Task<CanvasBitmap>>();
             // Built-in images shipped in the app package, used when no custom folder is selected.
@@ -295,6 +297,8 @@ namespace Obdera.Models.Visualizations
                     IRandomAccessStream stream = await file.OpenReadAsync();
                     // Each bitmap load is started without awaiting, then all are awaited together.
                     var task = CanvasBitmap.LoadAsync(resourceCreator, stream).AsTask();
+                    // The stream is closed once its bitmap has loaded or failed.
+                    _ = task.ContinueWith(t => stream.Dispose());
                     taskList.Add(task);
                 }
 
