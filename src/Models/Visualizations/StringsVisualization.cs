@@ -83,6 +83,7 @@ namespace Obdera.Models.Visualizations
 
         void InitPixelShaders()
         {
+            stringsShader?.Dispose();
             if (parameters.IsColorUserDefined)
             {
                 stringsShader = new PixelShaderEffect(Tools.ReadData("Visual-resources/Strings/StringsCustomColor.fxo"));

@@ -64,6 +64,8 @@ namespace Obdera.Models.Visualizations
         public override void Stop()
         {
             customBackground?.Close();
+            (backNoise as IDisposable)?.Dispose();
+            (frontNoise as IDisposable)?.Dispose();
             base.Stop();
         }
 
@@ -106,7 +108,9 @@ namespace Obdera.Models.Visualizations
                 resolutionScale = (float)Math.Sqrt(Width * Height) / 1440;
 
                 // Noise depends on the screen size, so it is generated here once per resize and
-                // not every frame.
+                // not every frame; the noise of the previous size is released first.
+                (backNoise as IDisposable)?.Dispose();
+                (frontNoise as IDisposable)?.Dispose();
                 backNoise = GenerateNoise(512);
                 frontNoise = GenerateNoise(512);
             }
