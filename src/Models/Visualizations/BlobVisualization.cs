@@ -250,22 +250,19 @@ namespace Obdera.Models.Visualizations
             this.metaballRenderer.Metaballs[4].Center.X = (float)(0.45f * Math.Sin(this.counter / 40f) - 0.1f * Math.Sin(this.counter / 60f));
             
             // Scales the bands down so the loudest is at most 0.05; the spectrum array itself
-            // keeps this scaled value for the next tick's damping.
+            // keeps the unscaled value for the next tick's damping.
             var max = this.spectrum.Max();
+            var divider = 1.0;
             if (max > 0.05)
             {
-                var divider = max / 0.05;
-                for (int i = 0; i < this.spectrum.Length; i++)
-                {
-                    this.spectrum[i] /= divider;
-                }
+                divider = max / 0.05;
             }
 
             // Only the first five of the eight bands drive a radius, one per metaball; radius
             // ranges from 0.125 up to 0.175.
             for (int i = 0; i < this.metaballRenderer.Metaballs.Length; i++)
             {
-                this.metaballRenderer.Metaballs[i].Radius = 0.125f + (float)this.spectrum[i];
+                this.metaballRenderer.Metaballs[i].Radius = 0.125f + (float)(this.spectrum[i] / divider);
             }
         }
 
