@@ -173,17 +173,17 @@ namespace Obdera.Models.Visualizations.Hex
 
             var tangent = new Vector3
             {
-                X = (texVector2.Y * vector1.X - texVector2.X * vector2.X) * den,
-                Y = (texVector2.Y * vector1.Y - texVector2.X * vector2.Y) * den,
-                Z = (texVector2.Y * vector1.Z - texVector2.X * vector2.Z) * den,
+                X = (texVector2.Y * vector1.X - texVector1.Y * vector2.X) * den,
+                Y = (texVector2.Y * vector1.Y - texVector1.Y * vector2.Y) * den,
+                Z = (texVector2.Y * vector1.Z - texVector1.Y * vector2.Z) * den,
             };
             tangent = Vector3.Normalize(tangent);
             
             var binormal = new Vector3
             {
-                X = (texVector1.X * vector2.X - texVector1.Y * vector1.X) * den,
-                Y = (texVector1.X * vector2.Y - texVector1.Y * vector1.Y) * den,
-                Z = (texVector1.X * vector2.Z - texVector1.Y * vector1.Z) * den,
+                X = (texVector1.X * vector2.X - texVector2.X * vector1.X) * den,
+                Y = (texVector1.X * vector2.Y - texVector2.X * vector1.Y) * den,
+                Z = (texVector1.X * vector2.Z - texVector2.X * vector1.Z) * den,
             };
             binormal = Vector3.Normalize(binormal);
 
