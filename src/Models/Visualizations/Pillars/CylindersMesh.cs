@@ -106,7 +106,7 @@ namespace Obdera.Models.Visualizations.Pillars
                 var radius = 1.0f;
 
                 // Bands without a level keep radius 1. A level of 0.2 gives radius 1 + 0.2*5 = 2.
-                if (radiuses.Length > k)
+                if (radiuses.Length > cylinder_height - k - 1)
                 {
                     // Increase radius
                     radius += radiuses[cylinder_height - k - 1]*5;
@@ -130,7 +130,7 @@ namespace Obdera.Models.Visualizations.Pillars
                     float xp2 = radius * (float)Math.Cos(phi2);
                     float zp2 = -radius * (float)Math.Sin(phi2);
 
-                    var normal = Vector3.Normalize(new Vector3((xp1 + xp2) / 2, (topHeight + bottomHeight) / 2, (zp1 + zp2) / 2));
+                    var normal = Vector3.Normalize(new Vector3((xp1 + xp2) / 2, 0, (zp1 + zp2) / 2));
 
                     // Skips a quad rather than writing past the end of the array.
                     if (vIndex <= vertices.Length - vertices_per_segment)
