@@ -65,7 +65,7 @@ namespace Obdera.Models.Visualizations
                 // Eight cubes spaced 4 apart cover 32 units. Once a cube passes behind the camera
                 // at z = -4, it goes back to the far end to keep the stream continuous.
                 if (cubes[i] < -4)
-                    cubes[i] = 30;
+                    cubes[i] = 28;
             }
             for (int i = 0; i < segments.Length; i++)
             {
