@@ -280,6 +280,7 @@ namespace Obdera.Models.Visualizations
 			defaultDepthState?.Dispose();
 			disabledDepthState?.Dispose();
 			blurShader?.Dispose();
+			rsCullNone?.Dispose();
 		}
 
 		private void InitDeviceResources()
