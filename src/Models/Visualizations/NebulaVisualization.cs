@@ -301,7 +301,7 @@ namespace Obdera.Models.Visualizations
 
             delta = new Vector2(-0.001f, 0);
             deltaVertical = new Vector2(0, 0.001f);
-            for (var si = 0; si < outerSphere?.Length && i <= max_particles - 4; si++)
+            for (var si = 0; si < outerSphere?.Length && i < max_particles; si++)
             {
                 var particle = outerSphere[si];
                 if (particle == null) break;
