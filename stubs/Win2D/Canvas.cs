@@ -112,9 +112,12 @@ namespace Microsoft.Graphics.Canvas
 
     public sealed class CanvasDrawingSession : ICanvasResourceCreator, IDisposable
     {
-        internal CanvasDrawingSession(CanvasDevice device)
+        readonly Action closed;
+
+        internal CanvasDrawingSession(CanvasDevice device, Action closed = null)
         {
             Device = device;
+            this.closed = closed;
         }
 
         public CanvasDevice Device { get; }
@@ -123,13 +126,13 @@ namespace Microsoft.Graphics.Canvas
 
         public void Clear(Color color) { }
 
-        public void DrawImage(ICanvasImage image) { }
-        public void DrawImage(ICanvasImage image, float x, float y) { }
+        public void DrawImage(ICanvasImage image) => CheckClosed(image);
+        public void DrawImage(ICanvasImage image, float x, float y) => CheckClosed(image);
         public void DrawImage(CanvasBitmap bitmap, Rect destinationRectangle) { }
-        public void DrawImage(ICanvasImage image, Rect destinationRectangle, Rect sourceRectangle) { }
-        public void DrawImage(ICanvasImage image, Rect destinationRectangle, Rect sourceRectangle, float opacity) { }
-        public void DrawImage(ICanvasImage image, Rect destinationRectangle, Rect sourceRectangle, float opacity, CanvasImageInterpolation interpolation) { }
-        public void DrawImage(ICanvasImage image, Rect destinationRectangle, Rect sourceRectangle, float opacity, CanvasImageInterpolation interpolation, CanvasComposite composite) { }
+        public void DrawImage(ICanvasImage image, Rect destinationRectangle, Rect sourceRectangle) => CheckClosed(image);
+        public void DrawImage(ICanvasImage image, Rect destinationRectangle, Rect sourceRectangle, float opacity) => CheckClosed(image);
+        public void DrawImage(ICanvasImage image, Rect destinationRectangle, Rect sourceRectangle, float opacity, CanvasImageInterpolation interpolation) => CheckClosed(image);
+        public void DrawImage(ICanvasImage image, Rect destinationRectangle, Rect sourceRectangle, float opacity, CanvasImageInterpolation interpolation, CanvasComposite composite) => CheckClosed(image);
         public void DrawImage(CanvasBitmap bitmap, Rect destinationRectangle, Rect sourceRectangle, float opacity, CanvasImageInterpolation interpolation, Matrix4x4 perspective) { }
         public void DrawImage(CanvasBitmap bitmap, float x, float y, Rect sourceRectangle, float opacity, CanvasImageInterpolation interpolation, Matrix4x4 perspective) { }
 
@@ -170,7 +173,16 @@ namespace Microsoft.Graphics.Canvas
         public void DrawText(string text, Vector2 point, Color color) { }
         public void DrawText(string text, float x, float y, Color color, CanvasTextFormat format) { }
 
-        public void Dispose() { }
+        public void Dispose() => closed?.Invoke();
+
+        /// <summary>As Win2D, refuses a command list, or an effect reading one, while the list's drawing session is open.</summary>
+        static void CheckClosed(ICanvasImage image)
+        {
+            if (image is CanvasCommandList list && list.IsOpen)
+                throw new InvalidOperationException("A command list cannot be drawn while its drawing session is open.");
+            foreach (var property in image?.GetType().GetProperties() ?? Array.Empty<System.Reflection.PropertyInfo>())
+                if (typeof(ICanvasImage).IsAssignableFrom(property.PropertyType)) CheckClosed((ICanvasImage)property.GetValue(image));
+        }
     }
 
     public class CanvasBitmap : ICanvasImage, IDisposable
@@ -266,7 +278,13 @@ namespace Microsoft.Graphics.Canvas
             device = resourceCreator.Device;
         }
 
-        public CanvasDrawingSession CreateDrawingSession() => new CanvasDrawingSession(device);
+        internal bool IsOpen { get; private set; }
+
+        public CanvasDrawingSession CreateDrawingSession()
+        {
+            IsOpen = true;
+            return new CanvasDrawingSession(device, () => IsOpen = false);
+        }
 
         public void Dispose() { }
     }

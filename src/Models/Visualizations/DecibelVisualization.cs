@@ -75,6 +75,9 @@ namespace Obdera.Models.Visualizations
         {
             isStopRequested = true;
             customBackground?.Close();
+            backgroundImage?.Dispose();
+            meterCenterImage?.Dispose();
+            meterEdgeImage?.Dispose();
             base.Stop();
         }
 
@@ -143,11 +146,10 @@ namespace Obdera.Models.Visualizations
                     }
                     else if (AudioWaveFormat.BitsPerSample == 24)
                     {
-                        Array.Copy(buffer, position, helperBuffer, 0, 3);
-                        // The three sample bytes fill the low three bytes of helperBuffer and the
-                        // fourth byte stays 0. The 24-bit value is therefore read as a
-                        // non-negative int. Dividing by 2^24 maps it into 0..1.
-                        sample += BitConverter.ToInt32(helperBuffer, 0) / (float)(256 * 65536);
+                        Array.Copy(buffer, position, helperBuffer, 1, 3);
+                        // The three sample bytes fill the top three bytes of helperBuffer, so the
+                        // sign is kept; the low byte stays 0. Dividing by 2^31 maps it into -1..1.
+                        sample += BitConverter.ToInt32(helperBuffer, 0) / 2147483648f;
                     }
                     else
                     {
@@ -219,8 +221,8 @@ namespace Obdera.Models.Visualizations
                     }
                     else if (AudioWaveFormat.BitsPerSample == 24)
                     {
-                        Array.Copy(data, position, helperBuffer, 0, 3);
-                        sample = BitConverter.ToInt32(helperBuffer, 0) / (float)(256 * 65536);
+                        Array.Copy(data, position, helperBuffer, 1, 3);
+                        sample = BitConverter.ToInt32(helperBuffer, 0) / 2147483648f;
                     }
                     else
                     {
@@ -269,8 +271,8 @@ namespace Obdera.Models.Visualizations
 
                 // Digits go into commandList and needle shadows into shadowsCommandList while the
                 // meters draw directly. Both lists are then blurred and composited over the
-                // meters. The sessions must be disposed after the blurs are drawn but before the
-                // lists are read, which the nesting ensures.
+                // meters. Win2D cannot draw a list whose session is still open, so both sessions
+                // are closed before the blurs read the lists.
                 using (var commandList = new CanvasCommandList(ds))
                 {
                     using (digitShadowsSession = commandList.CreateDrawingSession())
@@ -306,6 +308,8 @@ namespace Obdera.Models.Visualizations
                                 {
                                     DrawMeter(ds, decibel, new Vector2(Width / 2, Height / 2), permille);
                                 }
+                                digitShadowsSession.Dispose();
+                                needleShadowsSession.Dispose();
 
                                 using (var gaussianBlur = new GaussianBlurEffect())
                                 {

@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Obdera.Common;
+using Obdera.CoreAudio.Common;
+using Obdera.Models;
+using Obdera.Models.Visualizations;
+using Xunit;
+
+namespace Obdera.Tests
+{
+    /// <summary>
+    /// Visualizations that hear sound and draw it: what they read from a capture, and how they follow their params.
+    /// </summary>
+    [Collection("env")]
+    public class SpectrumVisualizationTests
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "obdera-tests", Guid.NewGuid().ToString("N"));
+
+        public SpectrumVisualizationTests()
+        {
+            Environment.SetEnvironmentVariable("STUB_APPDATA", folder);
+            Settings.Current.Multiplier = 1f;
+        }
+
+        private static void Ui(Action action) => UI.RunAsync(() => action()).Wait();
+
+        private static object Field(object visualization, string name) =>
+            visualization.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(visualization);
+
+        /// <summary>A 440 Hz tone 60 dB under full scale, as 24-bit PCM, the same on each channel.</summary>
+        private static AudioBufferCapturedEventArgs Quiet24Bit(int channels)
+        {
+            var bytes = new byte[4410 * 3 * channels];
+            for (int n = 0; n < 4410; n++)
+                for (int c = 0; c < channels; c++)
+                {
+                    int value = (int)Math.Round(0.001 * Math.Sin(2 * Math.PI * 440 * n / 44100) * 8388608);
+                    Array.Copy(BitConverter.GetBytes(value), 0, bytes, (n * channels + c) * 3, 3);
+                }
+            return new AudioBufferCapturedEventArgs(bytes, bytes.Length);
+        }
+
+        private static WaveFormat Format24Bit(short channels) => new WaveFormat { BitsPerSample = 24, Channels = channels, SampleRate = 44100 };
+
+        // Decibel
+
+        [Fact]
+        public void Decibel_DrawsFrames_AndAQuiet24BitToneReadsQuietOnOneMeterAndOnEachChannel()
+        {
+            new DecibelParams { IsMultiChannel = true, ChannelCount = 0 };
+            var meter = new DecibelVisualization();
+            meter.ProcessData(Quiet24Bit(2), Format24Bit(2));
+            Ui(() => meter.Start(480, 800));
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => meter.SwapChainPanel.Frames.Presented >= 3, 5000));
+                // About 22 dB, as the same tone in 16 bits; negative samples read as near full scale give about 82.
+                Assert.All((double[])Field(meter, "decibels"), level => Assert.InRange(level, 15, 30));
+
+                new DecibelParams { IsMultiChannel = false };
+                Ui(() => meter.Resume());
+                Assert.True(SpinWait.SpinUntil(() => (double)Field(meter, "decibel") > 0, 3000));
+                Assert.InRange((double)Field(meter, "decibel"), 15, 30);
+            }
+            finally
+            {
+                Ui(() => meter.Stop());
+            }
+        }
+    }
+}
