@@ -70,5 +70,16 @@ namespace Obdera.Tests
                 Ui(() => meter.Stop());
             }
         }
+
+        // Panel
+
+        [Fact]
+        public void Panel_AQuiet24BitToneMovesTheNeedleLittle()
+        {
+            var panel = new PanelVisualization();
+            panel.ProcessData(Quiet24Bit(1), Format24Bit(1));
+            var level = (double)typeof(PanelVisualization).GetMethod("CountDecibel", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, null);
+            Assert.InRange(level, 20, 30);
+        }
     }
 }

@@ -271,11 +271,11 @@ namespace Obdera.Models.Visualizations
                     }
                     else if (AudioWaveFormat.BitsPerSample == 24)
                     {
-                        // 24-bit samples are copied into the low three bytes of a 4-byte scratch
-                        // buffer before being read as an Int32. The fourth byte keeps its initial
-                        // zero.
-                        Array.Copy(buffer, idx, reader, 0, 3);
-                        val += BitConverter.ToInt32(reader, 0) / 16777216f;
+                        // 24-bit samples are copied into the top three bytes of a 4-byte scratch
+                        // buffer before being read as an Int32, so the sign is kept. The low byte
+                        // keeps its initial zero.
+                        Array.Copy(buffer, idx, reader, 1, 3);
+                        val += BitConverter.ToInt32(reader, 0) / 2147483648f;
                     }
                     else
                     {
