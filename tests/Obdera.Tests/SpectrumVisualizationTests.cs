@@ -81,5 +81,29 @@ namespace Obdera.Tests
             var level = (double)typeof(PanelVisualization).GetMethod("CountDecibel", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, null);
             Assert.InRange(level, 20, 30);
         }
+
+        // Bars
+
+        [Fact]
+        public void Bars_AChangedCountIsLaidOutAcrossTheWidthOnResume()
+        {
+            new BarsParams { Count = 24 };
+            var bars = new BarsVisualization();
+            Ui(() => bars.Start(480, 800));
+            try
+            {
+                Ui(() => bars.Pause());
+                new BarsParams { Count = 64 };
+                Ui(() => bars.Resume());
+                // 65 slots of 480 / 65 px; each bar fits in its slot.
+                Assert.Equal(480f / 65, (float)Field(bars, "Step"), 4);
+                Assert.InRange((float)Field(bars, "LineWidth"), 1, 480f / 65);
+                Assert.Equal(1, (int)Field(bars, "LoopStep"));
+            }
+            finally
+            {
+                Ui(() => bars.Stop());
+            }
+        }
     }
 }

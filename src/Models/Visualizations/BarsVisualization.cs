@@ -133,6 +133,7 @@ namespace Obdera.Models.Visualizations
 
         private void InitBarsBrush()
         {
+            barsBrush?.Dispose();
             if (parameters.Brush == BarsBrushType.Custom)
             {
                 barsBrush = new CanvasSolidColorBrush(SwapChain, parameters.UserColor);
@@ -182,7 +183,8 @@ namespace Obdera.Models.Visualizations
                 samplesPerMag = 512 / spectrumLength;
                 spectrum = new double[spectrumLength];
                 FFT = new FFT(spectrumLength * samplesPerMag * 2);
-
+                // The bar slots follow the new count.
+                Configure();
             }
             base.Resume();
         }
