@@ -105,5 +105,27 @@ namespace Obdera.Tests
                 Ui(() => bars.Stop());
             }
         }
+
+        // Wave
+
+        [Fact]
+        public void Wave_MirroringChosenOnTheParamsPageLaysTheBarsOnHalfTheWidth()
+        {
+            new WaveParams { IsMirrored = false };
+            var wave = new WaveVisualization();
+            Ui(() => wave.Start(480, 800));
+            try
+            {
+                Assert.Equal(480f / 707, (float)Field(wave, "step"), 5);
+                Ui(() => wave.Pause());
+                new WaveParams { IsMirrored = true };
+                Ui(() => wave.Resume());
+                Assert.Equal(240f / 707, (float)Field(wave, "step"), 5);
+            }
+            finally
+            {
+                Ui(() => wave.Stop());
+            }
+        }
     }
 }

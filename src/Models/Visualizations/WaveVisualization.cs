@@ -61,6 +61,8 @@ namespace Obdera.Models.Visualizations
             base.Resume();
             parameters = new WaveParams();
             colorRotator.UpdateSettings(parameters.UserColor, parameters.IsColorUserDefined, parameters.ChangeColorPeriod.TotalSeconds);
+            // Mirroring halves the width the bars are laid out on.
+            CalcScale();
         }
 
         public override void SizeChanged(float width, float height)
@@ -143,7 +145,7 @@ namespace Obdera.Models.Visualizations
                                         var height = (float)Math.Min(spectrum[i] * Height / 12, Height);
                                         var pos = i * step;
                                         clds.FillRectangle(Width / 2 + pos - lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
-                                        clds.FillRectangle(Width / 2 - pos + lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
+                                        clds.FillRectangle(Width / 2 - pos - lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
                                         ds.FillRectangle(Width / 2 + pos, halfHeight - height / 2, lineWidth, height, colorRotator.Color);
                                         ds.FillRectangle(Width / 2 - pos, halfHeight - height / 2, lineWidth, height, colorRotator.Color);
                                     }
