@@ -127,5 +127,36 @@ namespace Obdera.Tests
                 Ui(() => wave.Stop());
             }
         }
+
+        // Eclipse
+
+        [Fact]
+        public void Eclipse_AGifLogoChosenAgainAfterAPictureAnimatesAgain()
+        {
+            Directory.CreateDirectory(folder);
+            var gif = Path.Combine(folder, "logo.gif");
+            var png = Path.Combine(folder, "logo.png");
+            File.WriteAllBytes(gif, Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAICRAEAOw=="));
+            File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGNgAAAAAgABSK+kcQAAAABJRU5ErkJggg=="));
+            new EclipseParams { IsCustomLogo = true, LogoFileName = gif };
+            var eclipse = new EclipseVisualization();
+            Ui(() => eclipse.Start(480, 800));
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => Field(eclipse, "gifLogo") != null, 3000));
+
+                new EclipseParams { LogoFileName = png };
+                Ui(() => eclipse.Resume());
+                Assert.True(SpinWait.SpinUntil(() => Field(eclipse, "gifLogo") == null && Field(eclipse, "customLogo") != null, 3000));
+
+                new EclipseParams { LogoFileName = gif };
+                Ui(() => eclipse.Resume());
+                Assert.True(SpinWait.SpinUntil(() => Field(eclipse, "gifLogo") != null, 3000));
+            }
+            finally
+            {
+                Ui(() => eclipse.Stop());
+            }
+        }
     }
 }

@@ -46,6 +46,8 @@ namespace Obdera.Models.Visualizations
         public override async void Start(float width, float height)
         {
             isStopRequested = false;
+            // A start after a lost device loads the logo again on the new device.
+            cachedLogoFilename = null;
             base.Start(width, height);
             parameters = new EclipseParams();
             spectrum = new double[spectrumLength];
@@ -77,6 +79,9 @@ namespace Obdera.Models.Visualizations
             isStopRequested = true;
             customBackground?.Close();
             gifLogo?.Dispose();
+            logoImage?.Dispose();
+            backgroundImage?.Dispose();
+            customLogo?.Dispose();
             base.Stop();
         }
 
@@ -166,25 +171,38 @@ namespace Obdera.Models.Visualizations
                         cachedLogoFilename = parameters.LogoFileName;
                         var gif = await GifAnimation.LoadAsync(SwapChain.Device, parameters.LogoFileName).ConfigureAwait(false);
                         // The old animation is released only after the new one has loaded, so Draw
-                        // still has a frame while loading runs.
-                        gifLogo?.Dispose();
-                        gifLogo = null;
-                        gifLogo = gif;
+                        // still has a frame while loading runs. It is swapped on the UI thread,
+                        // where Draw runs, so Draw never meets a released animation.
+                        await UI.RunAsync(() =>
+                        {
+                            gifLogo?.Dispose();
+                            gifLogo = null;
+                            gifLogo = gif;
+                        });
                     }
                 }
                 else
                 {
-                    gifLogo?.Dispose();
-                    gifLogo = null;
+                    // The same GIF chosen again later is loaded again.
+                    cachedLogoFilename = null;
+                    await UI.RunAsync(() =>
+                    {
+                        gifLogo?.Dispose();
+                        gifLogo = null;
+                    });
                 }
                 // A static custom logo is loaded only when no GIF is active. It is rounded once
-                // here rather than on every frame.
+                // here rather than on every frame, and swapped on the UI thread as the GIF is.
                 if (gifLogo == null)
                 {
                     var newLogo = await Utilities.LoadImageFileAsync(SwapChain.Device, parameters.LogoFileName).ConfigureAwait(false);
-                    customLogo = newLogo;
-                    if (customLogo != null)
-                        customLogo = CreateRoundedImage(customLogo);
+                    var rounded = newLogo != null ? CreateRoundedImage(newLogo) : null;
+                    newLogo?.Dispose();
+                    await UI.RunAsync(() =>
+                    {
+                        customLogo?.Dispose();
+                        customLogo = rounded;
+                    });
                 }
             }
         }
@@ -219,11 +237,12 @@ namespace Obdera.Models.Visualizations
                 {
                     if (gifLogo != null)
                     {
-                        // A rounded copy of the GIF frame is built each frame. A null result skips
-                        // the logo for that frame.
+                        // A rounded copy of the GIF frame is built each frame and released once
+                        // drawn. A null result skips the logo for that frame.
                         var image = CreateRoundedImage(gifLogo.GetCurrentImage());
                         if (image != null)
                             ds.DrawImage(image, logoRect, image.Bounds, 1f, CanvasImageInterpolation.NearestNeighbor);
+                        image?.Dispose();
                     }
                     else
                         ds.DrawImage(customLogo, logoRect, customLogo.Bounds, 1f, CanvasImageInterpolation.NearestNeighbor);
