@@ -69,7 +69,9 @@ namespace Obdera.Models.Visualizations
             if (renderMode != RenderMode.Disabled)
             {
                 // The turbulence size is taken from Width and Height, so the noise is rebuilt
-                // whenever the size changes.
+                // whenever the size changes. The old effects are released first.
+                ((noise as SaturationEffect)?.Source as IDisposable)?.Dispose();
+                (noise as IDisposable)?.Dispose();
                 noise = GenerateNoise();
                 pixelShader.Properties["bounds"] = Utilities.GetVector2ForShader(Width, Height);
             }
@@ -154,9 +156,9 @@ namespace Obdera.Models.Visualizations
             var colors = new Color[frequencies.Length];
             for (var i = 0; i < frequencies.Length; i++)
             {
-                // The magnitude goes into the red channel with zero alpha; values above 1 overflow
-                // the byte cast, so the shader sees one texel per band.
-                colors[i] = Color.FromArgb(0, (byte)(frequencies[i] * 255), 0, 0);
+                // The magnitude goes into the red channel with zero alpha, one texel per band;
+                // values above 1 are held at full red.
+                colors[i] = Color.FromArgb(0, (byte)(Math.Min(frequencies[i], 1) * 255), 0, 0);
             }
             // The texture is spectrumLength by 1, so the frequencies array must hold exactly
             // spectrumLength values.
