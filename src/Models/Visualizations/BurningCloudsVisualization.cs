@@ -97,9 +97,9 @@ namespace Obdera.Models.Visualizations
             cloud.Update(elapsedTime);
 
             await UI.RunAsync(() => HandleDeviceLost(Draw));
-            // This is set after drawing completes, so the next elapsed time includes the time
-            // spent drawing.
-            LastUpdateTime = DateTime.Now;
+            // This moves on by exactly the elapsed time used above, so the next elapsed time
+            // includes the time spent drawing.
+            LastUpdateTime += timeSpan;
         }
 
         private void PopulateSpectrum()
