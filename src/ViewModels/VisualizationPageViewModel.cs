@@ -416,10 +416,12 @@ namespace Obdera.ViewModels
 
 		private void OnAudioStreamActivated(WaveFormat waveFormat)
 		{
-			// Processing runs on its own task, so the capture callback only has to enqueue.
+			// Processing runs on its own task, so the capture callback only has to enqueue. The task
+			// drains the queue of this capture only, which a later restart replaces.
+			var recordedAudioBuffer = _recordedAudioBuffer;
 			Task.Factory.StartNew(() =>
 			{
-				GetCapturedAudioData(waveFormat);
+				GetCapturedAudioData(recordedAudioBuffer, waveFormat);
 			});
 		}
 
@@ -428,13 +430,12 @@ namespace Obdera.ViewModels
 			_recordedAudioBuffer.Add(e);
 		}
 
-		private void GetCapturedAudioData(WaveFormat waveFormat)
+		private void GetCapturedAudioData(BlockingCollection<AudioBufferCapturedEventArgs> recordedAudioBuffer, WaveFormat waveFormat)
 		{
-			// After capturing stops, this keeps draining buffers still queued. Take blocks until a
-			// buffer arrives.
-			while (IsCapturing || _recordedAudioBuffer.Count > 0)
+			// After capturing stops, this keeps draining buffers still queued, then ends once
+			// StopCapturing has completed the queue. Each step blocks until a buffer arrives.
+			foreach (var data in recordedAudioBuffer.GetConsumingEnumerable())
 			{
-				var data = _recordedAudioBuffer.Take();
 				if (data.BytesRecorded > 0)
 				{
 					Visualization?.ProcessData(data, waveFormat);
@@ -452,6 +453,8 @@ namespace Obdera.ViewModels
 			if (IsCapturing)
 			{
 				_audioCaptureStream.Stop();
+				// No buffer follows Stop, so the queue is complete and its consumer task ends.
+				_recordedAudioBuffer.CompleteAdding();
 				IsCapturing = false;
 			}
 		}
@@ -474,6 +477,16 @@ namespace Obdera.ViewModels
 		{
 			if (disposing)
 			{
+				// Capture, timers, event handlers and the keep-screen-on request end with the view
+				// model.
+				StopCapturing();
+				demoTimer?.Cancel();
+				changeVisualizationsTimer?.Cancel();
+				transitionTimer?.Cancel();
+				Settings.SystemDeviceIdChanged -= Settings_SystemDeviceIdChanged;
+				Settings.ChangeVisualizationsChanged -= Settings_ChangeVisualizationsChanged;
+				Window.Current.VisibilityChanged -= Window_VisibilityChanged;
+				KeepScreenOnRequest.RequestRelease();
 				if (_recordedAudioBuffer != null)
 				{
 					_recordedAudioBuffer.Dispose();

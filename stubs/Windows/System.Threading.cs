@@ -47,5 +47,6 @@ namespace Windows.System.Display
     public sealed class DisplayRequest
     {
         public void RequestActive() { }
+        public void RequestRelease() { }
     }
 }

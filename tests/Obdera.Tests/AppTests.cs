@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using NAudio.Wave;
 using Obdera.Common;
 using Obdera.CoreAudio.Common;
@@ -284,6 +285,22 @@ namespace Obdera.Tests
         }
 
         [Fact]
+        public void EachCaptureHasOneConsumer_WhichEndsWhenCaptureStops()
+        {
+            // Capture started inside InTask starts its consumer task on the same scheduler.
+            var tasks = new ThreadPerTask();
+            void InTask(Action action) => Task.Factory.StartNew(action, CancellationToken.None, TaskCreationOptions.None, tasks).Wait();
+            InTask(() => Ui(() => vm.SetSoundSourceCommand.Execute(SoundSource.System)));
+            InTask(() => Settings.Current.SystemDeviceId = new SettingsPageViewModel().SystemAudioDevices.Last());
+            ClearHeard(vm.Visualization);
+            Assert.True(SpinWait.SpinUntil(() => Heard(vm.Visualization) != null, 3000));
+            Assert.Equal(1, tasks.Threads.Count(t => !t.Join(500)));
+
+            Ui(() => vm.SetSoundSourceCommand.Execute(SoundSource.Player));
+            Assert.All(tasks.Threads, t => Assert.True(t.Join(3000)));
+        }
+
+        [Fact]
         public void SettingsPageChangesSettings_ResetRestoresThem_PickersReachThem()
         {
             Ui(() => vm.OpenSettingsCommand.Execute(null));
@@ -442,6 +459,27 @@ namespace Obdera.Tests
                 });
                 then?.Invoke();
             });
+        }
+
+        /// <summary>
+        /// Runs each task on a thread of its own, so a test can see whether the task ended.
+        /// </summary>
+        private sealed class ThreadPerTask : TaskScheduler
+        {
+            private readonly List<Thread> threads = new List<Thread>();
+
+            public Thread[] Threads { get { lock (threads) return threads.ToArray(); } }
+
+            protected override void QueueTask(Task task)
+            {
+                var thread = new Thread(() => TryExecuteTask(task)) { IsBackground = true };
+                lock (threads) threads.Add(thread);
+                thread.Start();
+            }
+
+            protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => false;
+
+            protected override IEnumerable<Task> GetScheduledTasks() => null;
         }
 
         private static long Presented(IVisualization visualization)
