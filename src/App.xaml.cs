@@ -110,8 +110,8 @@ namespace Obdera
             // Not awaited; the status bar may hide after the window is already shown.
             UI.HideStatusBar().ConfigureAwait(false);
 
-            // Subscribed on each launch event, so a repeated launch in the same process adds
-            // another handler.
+            // Removed first, so a repeated launch in the same process keeps a single handler.
+            HardwareButtons.BackPressed -= HardwareButtons_BackPressed;
             HardwareButtons.BackPressed += HardwareButtons_BackPressed;
         }
 
@@ -128,6 +128,11 @@ namespace Obdera
 
         protected override void OnActivated(IActivatedEventArgs args)
         {
+            // An app terminated while the picker was open comes back here without a launch, so
+            // it is launched first: the window gets its frame and the first page.
+            if (!(Window.Current.Content is Frame))
+                OnLaunched(null);
+
             var contargs = args as IContinuationActivatedEventArgs;
             // Only continuation activations that carry an "action" entry are handled; the picker's
             // result is routed by that value, and any other activation is ignored.

@@ -20,6 +20,7 @@ using Obdera.Views.Params;
 using Windows.ApplicationModel.Activation;
 using Windows.Devices.Input;
 using Windows.Foundation;
+using Windows.Phone.UI.Input;
 using Windows.UI.Input;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -48,10 +49,15 @@ namespace Obdera.Tests
                     writer.WriteSample((float)(0.5 * Math.Sin(2 * Math.PI * 440 * i / 44100)));
             }
             Window.Current.Content = null;
-            var app = MakeApp();
+            Instance = MakeApp();
+            Launch(Instance);
+        }
+
+        public Application Instance { get; }
+
+        public static void Launch(Application app) =>
             AppType.GetMethod("OnLaunched", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(LaunchActivatedEventArgs) }, null)
                 .Invoke(app, new object[] { new LaunchActivatedEventArgs() });
-        }
 
         /// <summary>App is internal; the host makes it as Main does.</summary>
         public static readonly Type AppType = typeof(VisualizationPage).Assembly.GetType("Obdera.App");
@@ -298,6 +304,47 @@ namespace Obdera.Tests
 
             Ui(() => vm.SetSoundSourceCommand.Execute(SoundSource.Player));
             Assert.All(tasks.Threads, t => Assert.True(t.Join(3000)));
+        }
+
+        [Fact]
+        public void ALaunchAgainInTheSameProcess_BackGoesOnePagePerPress()
+        {
+            LaunchedApp.Launch(app.Instance);
+            LaunchedApp.Navigation.NavigateAsync<SettingsPage>().Wait();
+            LaunchedApp.Navigation.NavigateAsync<AboutPage>().Wait();
+            var pressed = (Delegate)typeof(HardwareButtons).GetField("BackPressed", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var args = new BackPressedEventArgs();
+            Ui(() => pressed.GetInvocationList().Where(h => h.Target == app.Instance).ToList().ForEach(h => h.DynamicInvoke(null, args)));
+            Assert.True(args.Handled);
+            Assert.IsType<SettingsPage>(app.Frame.Content);
+        }
+
+        [Fact]
+        public void APickAnsweredAfterTheAppWasTerminated_LaunchesItAndKeepsTheFile()
+        {
+            var logo = Path.Combine(app.Folder, "terminated.png");
+            File.WriteAllBytes(logo, new byte[0]);
+            LaunchedApp.Navigation.NavigateAsync<EclipseParamsPage>().Wait();
+            var eclipse = (EclipseParamsPageViewModel)Page<EclipseParamsPage>().DataContext;
+            var frame = app.Frame;
+            var navigation = LaunchedApp.Navigation;
+            // Terminated while the picker is open: the next process has a new app and an empty window.
+            Window.Current.Content = null;
+            LaunchedApp.MakeApp();
+            try
+            {
+                Environment.SetEnvironmentVariable("STUB_PICK", logo);
+                Ui(() => eclipse.ChooseLogoCommand.Execute(null));
+                Assert.Equal(logo, new EclipseParams().LogoFileName);
+                Assert.IsType<VisualizationPage>(((Frame)Window.Current.Content).Content);
+            }
+            finally
+            {
+                if ((Window.Current.Content as Frame)?.Content is Page { DataContext: VisualizationPageViewModel relaunched })
+                    Ui(() => { relaunched.Visualization.Stop(); relaunched.Dispose(); });
+                Window.Current.Content = frame;
+                LaunchedApp.AppType.GetProperty("NavigationService").SetValue(null, navigation);
+            }
         }
 
         [Fact]
