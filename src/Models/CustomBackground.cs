@@ -19,6 +19,8 @@ namespace Obdera.Models
         CanvasBitmap image;
         GifAnimation gifImage;
         readonly BackgroundRotator rotator;
+        // Held while drawing and while an image is replaced, so Draw never uses a disposed one.
+        readonly object drawLock = new object();
 
         /// <summary>
         /// Gets if a custom background is defined and available
@@ -45,10 +47,17 @@ namespace Obdera.Models
         /// </summary>
         public void Close()
         {
-            // Unsubscribing lets this instance be collected; it owns no device resources to
-            // release.
+            // Unsubscribing lets this instance be collected; the loaded image and animation are
+            // released.
             settings.CustomBackgroundChanged -= Settings_CustomBackgroundChanged;
             rotator.ImageChanged -= Rotator_ImageChanged;
+            lock (drawLock)
+            {
+                gifImage?.Dispose();
+                gifImage = null;
+                image?.Dispose();
+                image = null;
+            }
         }
 
         /// <summary>
@@ -80,21 +89,27 @@ namespace Obdera.Models
                     {
                         // GIF image
                         var gifImage = await GifAnimation.LoadAsync(device, file).ConfigureAwait(false);
-                        // The old animation is removed from the field before being disposed so
-                        // that a concurrent Draw reads either null or the new animation, never a
-                        // disposed one.
-                        var oldGifImage = this.gifImage;
-                        this.gifImage = null;
-                        oldGifImage?.Dispose();
-                        this.gifImage = gifImage;
+                        // The old animation is replaced and disposed under the draw lock, so
+                        // that a concurrent Draw uses either the old animation before it is
+                        // disposed or the new one.
+                        lock (drawLock)
+                        {
+                            var oldGifImage = this.gifImage;
+                            this.gifImage = null;
+                            oldGifImage?.Dispose();
+                            this.gifImage = gifImage;
+                        }
                     }
                     else
                     {
                         // A non-GIF file replaces any animation; clearing the field first lets
                         // Draw fall back to the still image.
-                        var gifImage = this.gifImage;
-                        this.gifImage = null;
-                        gifImage?.Dispose();
+                        lock (drawLock)
+                        {
+                            var gifImage = this.gifImage;
+                            this.gifImage = null;
+                            gifImage?.Dispose();
+                        }
                     }
 
                     // Here gifImage is the field, not the local declared above, so a normal image
@@ -102,8 +117,13 @@ namespace Obdera.Models
                     // stays in place but is not drawn.
                     if (gifImage == null)
                     {
-                        // Normal image
-                        this.image = await Utilities.LoadImageFileAsync(device, file).ConfigureAwait(false);
+                        // Normal image; the one it replaces is disposed
+                        var image = await Utilities.LoadImageFileAsync(device, file).ConfigureAwait(false);
+                        lock (drawLock)
+                        {
+                            this.image?.Dispose();
+                            this.image = image;
+                        }
                     }
                 }
             }
@@ -117,13 +137,16 @@ namespace Obdera.Models
         /// <param name="height">Visible area height to adapt the background size</param>
         public void Draw(CanvasDrawingSession ds, float width, float height)
         {
-            // An animation takes priority over the still image.
-            var image = gifImage != null ? gifImage.GetCurrentImage() : this.image;
-            if (image != null)
+            lock (drawLock)
             {
-                // Scales the image to fit the visible area while keeping its aspect ratio.
-                Rect rect = Utilities.CalculateProportionalImageRect(width, height, image.Bounds);
-                ds.DrawImage(image, rect);
+                // An animation takes priority over the still image.
+                var image = gifImage != null ? gifImage.GetCurrentImage() : this.image;
+                if (image != null)
+                {
+                    // Scales the image to fit the visible area while keeping its aspect ratio.
+                    Rect rect = Utilities.CalculateProportionalImageRect(width, height, image.Bounds);
+                    ds.DrawImage(image, rect);
+                }
             }
         }
 

@@ -21,6 +21,8 @@ namespace Obdera.Models
         bool isDisposed;
         GifAnimation gifImage;
         readonly BackgroundRotator rotator;
+        // Held while drawing and while an image is replaced, so Draw never uses a disposed one.
+        readonly object drawLock = new object();
 
         /// <summary>
         /// Gets if a custom background is defined and available
@@ -69,26 +71,37 @@ namespace Obdera.Models
                     {
                         // GIF image
                         var gifImage = await GifAnimation.LoadAsync(d2dContext, file).ConfigureAwait(false);
-                        // The field is nulled before disposing so that Draw on another thread
-                        // never picks up an animation that is already disposed.
-                        var oldGifImage = this.gifImage;
-                        this.gifImage = null;
-                        oldGifImage?.Dispose();
-                        this.gifImage = gifImage;
+                        // The swap is made under the draw lock so that Draw on another thread
+                        // never uses an animation that is already disposed.
+                        lock (drawLock)
+                        {
+                            var oldGifImage = this.gifImage;
+                            this.gifImage = null;
+                            oldGifImage?.Dispose();
+                            this.gifImage = gifImage;
+                        }
                     }
                     else
                     {
-                        var gifImage = this.gifImage;
-                        this.gifImage = null;
-                        gifImage?.Dispose();
+                        lock (drawLock)
+                        {
+                            var gifImage = this.gifImage;
+                            this.gifImage = null;
+                            gifImage?.Dispose();
+                        }
                     }
 
                     // This checks the field, not the local above: a still bitmap is loaded only
                     // when no animation ended up assigned.
                     if (gifImage == null)
                     {
-                        // Normal image
-                        image = await Tools2D.LoadBitmapAsync(d2dContext, file).ConfigureAwait(false);
+                        // Normal image; the one it replaces is disposed
+                        var image = await Tools2D.LoadBitmapAsync(d2dContext, file).ConfigureAwait(false);
+                        lock (drawLock)
+                        {
+                            this.image?.Dispose();
+                            this.image = image;
+                        }
                     }
                     // A load can finish after Dispose has run; whatever it produced is released
                     // here so it is not kept after the object is closed.
@@ -135,19 +148,22 @@ namespace Obdera.Models
             {
                 d2dContext.BeginDraw();
 
-                // Draw content
-                gifImage?.Prepare(d2dContext);
-                var image = gifImage != null ? gifImage.GetCurrentImage() : this.image;
-                if (image != null)
+                lock (drawLock)
                 {
-                    RectangleF rect = Tools.CalculateProportionalImageRect(width, height, image.PixelSize);
-                    d2dContext.DrawBitmap(image, rect, 1, BitmapInterpolationMode.Linear);
-                    if (isDark)
+                    // Draw content
+                    gifImage?.Prepare(d2dContext);
+                    var image = gifImage != null ? gifImage.GetCurrentImage() : this.image;
+                    if (image != null)
                     {
-                        // A 50% black fill over exactly the image rectangle darkens the image
-                        // without covering the letterbox area around it.
-                        using (var brush = new SolidColorBrush(d2dContext, new Color4(0f, 0f, 0f, 0.5f)))
-                            d2dContext.FillRectangle(rect, brush);
+                        RectangleF rect = Tools.CalculateProportionalImageRect(width, height, image.PixelSize);
+                        d2dContext.DrawBitmap(image, rect, 1, BitmapInterpolationMode.Linear);
+                        if (isDark)
+                        {
+                            // A 50% black fill over exactly the image rectangle darkens the image
+                            // without covering the letterbox area around it.
+                            using (var brush = new SolidColorBrush(d2dContext, new Color4(0f, 0f, 0f, 0.5f)))
+                                d2dContext.FillRectangle(rect, brush);
+                        }
                     }
                 }
 
