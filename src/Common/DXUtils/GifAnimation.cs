@@ -155,6 +155,7 @@ namespace Obdera.Common.DXUtils
         /// <returns>GIF影像框列表</returns>
         private static async Task<GifFrame[]> LoadFramesAsync(DeviceContext context, IStorageFile file)
         {
+            List<GifFrame> images = new List<GifFrame>();
             try
             {
                 // Any exception while decoding any frame discards the whole load and returns null.
@@ -164,8 +165,6 @@ namespace Obdera.Common.DXUtils
                     {
                         using (SharpDX.WIC.BitmapDecoder decoder = new SharpDX.WIC.BitmapDecoder(factory, stream, SharpDX.WIC.DecodeOptions.CacheOnDemand))
                         {
-                            List<GifFrame> images = new List<GifFrame>();
-
                             // Matches the 32bppPBGRA pixels produced by the converter, so the
                             // copied bytes can be used as the bitmap's data directly.
                             BitmapProperties properties = new BitmapProperties() { PixelFormat = new DCPixelFormat(Format.B8G8R8A8_UNorm, DCAlphaMode.Premultiplied) };
@@ -174,7 +173,7 @@ namespace Obdera.Common.DXUtils
                             {
                                 using (var converter = new SharpDX.WIC.FormatConverter(factory))
                                 {
-                                    SharpDX.WIC.BitmapFrameDecode frame = decoder.GetFrame(index);
+                                    using SharpDX.WIC.BitmapFrameDecode frame = decoder.GetFrame(index);
 
                                     // GIF stores the delay in hundredths of a second; multiplying
                                     // by 10 gives milliseconds, e.g. 5 becomes 50.
@@ -224,6 +223,12 @@ namespace Obdera.Common.DXUtils
             }
             catch
             {
+                // The bitmaps of the frames decoded before the failure are released.
+                foreach (GifFrame image in images)
+                {
+                    image.Dispose();
+                }
+
                 return null;
             }
         }
@@ -257,22 +262,19 @@ namespace Obdera.Common.DXUtils
                             using (SolidColorBrush solidColorBrush = new SolidColorBrush(renderTarget, Color.Black))
                             {
                                 // The render target is not cleared between frames, so each frame
-                                // is drawn over what earlier frames left; disposal 2 fills the
-                                // canvas with black first.
+                                // is drawn over what earlier frames left; a frame with disposal 2
+                                // has its area filled with black once it has been composed,
+                                // before the next frame is drawn.
                                 for (int frameIndex = 0; frameIndex < frames.Length; frameIndex++)
                                 {
                                     if (!frames[frameIndex].image.IsDisposed)
                                     {
                                         renderTarget.BeginDraw();
 
-                                        if (frames[frameIndex].disposal == 2)
-                                        {
-                                            renderTarget.FillRectangle(new RectangleF(0, 0, width, height), solidColorBrush);
-                                        }
-
                                         // The frame is drawn at its offset and native size with no
                                         // scaling.
-                                        renderTarget.DrawBitmap(frames[frameIndex].image, new RectangleF(((float)frames[frameIndex].offset.Width), ((float)frames[frameIndex].offset.Height), ((float)(frames[frameIndex].image.PixelSize.Width)), ((float)(frames[frameIndex].image.PixelSize.Height))), 1, BitmapInterpolationMode.NearestNeighbor);
+                                        RectangleF area = new RectangleF(((float)frames[frameIndex].offset.Width), ((float)frames[frameIndex].offset.Height), ((float)(frames[frameIndex].image.PixelSize.Width)), ((float)(frames[frameIndex].image.PixelSize.Height)));
+                                        renderTarget.DrawBitmap(frames[frameIndex].image, area, 1, BitmapInterpolationMode.NearestNeighbor);
 
                                         // Drawing must be ended before the target's contents are
                                         // copied out.
@@ -285,6 +287,13 @@ namespace Obdera.Common.DXUtils
                                         frames[frameIndex].image = new SharpDX.Direct2D1.Bitmap(context, new Size2((int)width, (int)height), properties);
 
                                         frames[frameIndex].image.CopyFromRenderTarget(renderTarget);
+
+                                        if (frames[frameIndex].disposal == 2)
+                                        {
+                                            renderTarget.BeginDraw();
+                                            renderTarget.FillRectangle(area, solidColorBrush);
+                                            renderTarget.EndDraw();
+                                        }
                                     }
                                 }
                             }

@@ -184,6 +184,7 @@ namespace Obdera.Common.Win2DUtils
         static async Task<GifFrame[]> LoadFramesAsync(ICanvasResourceCreator device, IStorageFile file)
         {
             IRandomAccessStreamWithContentType stream = null;
+            List<GifFrame> frames = new List<GifFrame>();
             try
             {
                 stream = await file.OpenReadAsync();
@@ -196,8 +197,6 @@ namespace Obdera.Common.Win2DUtils
                 BitmapPropertySet properties = await decoder.BitmapContainerProperties.GetPropertiesAsync(keys);
                 ushort width = (ushort)properties["/logscrdesc/Width"].Value;
                 ushort height = (ushort)properties["/logscrdesc/Height"].Value;
-
-                List<GifFrame> frames = new List<GifFrame>();
 
                 // The combiner persists across all frames, so each frame is drawn over the
                 // composite left by the ones before it. Its 96 DPI makes its units equal pixels,
@@ -233,11 +232,6 @@ namespace Obdera.Common.Win2DUtils
                         {
                             using (var ds = combiner.CreateDrawingSession())
                             {
-                                // When this frame's disposal value is 2, the whole canvas is
-                                // filled with black before the frame is drawn onto it.
-                                if (disposal == 2)
-                                    ds.FillRectangle(0, 0, width, height, Colors.Black);
-
                                 ds.DrawImage(part, left, top);
                             }
 
@@ -246,6 +240,15 @@ namespace Obdera.Common.Win2DUtils
                             byte[] combinedBytes = combiner.GetPixelBytes();
                             CanvasBitmap bitmap = CanvasBitmap.CreateFromBytes(device, combinedBytes, width, height, Microsoft.Graphics.Canvas.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized);
                             frames.Add(new GifFrame(bitmap, delay));
+
+                            // When this frame's disposal value is 2, its area is cleared to
+                            // transparent once it has been shown, before the next frame is drawn.
+                            if (disposal == 2)
+                                using (var ds = combiner.CreateDrawingSession())
+                                {
+                                    ds.Blend = CanvasBlend.Copy;
+                                    ds.FillRectangle(left, top, frame.OrientedPixelWidth, frame.OrientedPixelHeight, Colors.Transparent);
+                                }
                         }
                     }
                 }
@@ -254,6 +257,9 @@ namespace Obdera.Common.Win2DUtils
             }
             catch
             {
+                // The bitmaps of the frames made before the failure are released.
+                foreach (GifFrame frame in frames)
+                    frame.Dispose();
                 return null;
             }
             finally
