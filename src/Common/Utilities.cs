@@ -169,9 +169,8 @@ namespace Obdera.Common
             using (var source = await file.OpenStreamForReadAsync().ConfigureAwait(false))
             {
                 var output = new byte[source.Length];
-                // A single read call is issued for the whole length and its returned count is not
-                // checked.
-                await source.ReadAsync(output, 0, (int)source.Length).ConfigureAwait(false);
+                // Reads until the whole length has arrived, as one read call may return fewer bytes.
+                await source.ReadExactlyAsync(output, 0, output.Length).ConfigureAwait(false);
                 return output;
             }
         }

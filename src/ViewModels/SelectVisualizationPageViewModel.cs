@@ -149,7 +149,8 @@ namespace Obdera.ViewModels
         {
             try
             {
-                await visualization.ToggleFavorite().ConfigureAwait(false);
+                // Resumes on the UI thread, where the dialog below can be shown.
+                await visualization.ToggleFavorite();
             }
             catch (UnauthorizedAccessException exception)
             {

@@ -24,8 +24,8 @@ namespace Obdera.Common.Converters
             // Compares the full type name of the bound item against SelectedType, so SelectedType
             // must hold a namespace-qualified name; a null value never matches.
             if (value?.GetType().ToString() == SelectedType) return 0.4;
-            // Boxed as an int, not a double, unlike the dimmed case.
-            return 1;
+            // Boxed as a double, as the dimmed case, for the double Opacity property.
+            return 1.0;
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, string language)
