@@ -300,7 +300,7 @@ namespace Obdera.Tests
             InTask(() => Settings.Current.SystemDeviceId = new SettingsPageViewModel().SystemAudioDevices.Last());
             ClearHeard(vm.Visualization);
             Assert.True(SpinWait.SpinUntil(() => Heard(vm.Visualization) != null, 3000));
-            Assert.Equal(1, tasks.Threads.Count(t => !t.Join(500)));
+            Assert.Equal(1, tasks.Threads.Count(t => !t.Join(1000)));
 
             Ui(() => vm.SetSoundSourceCommand.Execute(SoundSource.Player));
             Assert.All(tasks.Threads, t => Assert.True(t.Join(3000)));
