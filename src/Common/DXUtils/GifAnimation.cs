@@ -273,7 +273,7 @@ namespace Obdera.Common.DXUtils
 
                                         // The frame is drawn at its offset and native size with no
                                         // scaling.
-                                        RectangleF area = new RectangleF(((float)frames[frameIndex].offset.Width), ((float)frames[frameIndex].offset.Height), ((float)(frames[frameIndex].image.PixelSize.Width)), ((float)(frames[frameIndex].image.PixelSize.Height)));
+                                        RectangleF area = new RectangleF(frames[frameIndex].offset.Width, frames[frameIndex].offset.Height, frames[frameIndex].image.PixelSize.Width, frames[frameIndex].image.PixelSize.Height);
                                         renderTarget.DrawBitmap(frames[frameIndex].image, area, 1, BitmapInterpolationMode.NearestNeighbor);
 
                                         // Drawing must be ended before the target's contents are

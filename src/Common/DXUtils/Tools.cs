@@ -16,8 +16,8 @@ namespace Obdera.Common.DXUtils
             // FILL mode
             float w = size.Width;
             float h = size.Height;
-            float ratioH = destinationWidth / (float)w;
-            float ratioV = destinationHeight / (float)h;
+            float ratioH = destinationWidth / w;
+            float ratioV = destinationHeight / h;
             // Max picks the larger scale so the image covers the whole area and the overflow is
             // cropped; e.g. 200x100 into 100x100 gives ratio 1 and rect (-50,0,200,100).
             var ratio = Math.Max(ratioH, ratioV);
