@@ -37,8 +37,8 @@ namespace Obdera.Models
             settings = Settings.Current;
             // The Direct2D device is only needed to create the context; the context keeps its own
             // reference, so both wrappers can be released at once.
-            using (var device2d = d3dDevice.QueryInterface<SharpDX.DXGI.Device>())
-            using (var device = new SharpDX.Direct2D1.Device(device2d))
+            using (var dxgiDevice = d3dDevice.QueryInterface<SharpDX.DXGI.Device>())
+            using (var device = new SharpDX.Direct2D1.Device(dxgiDevice))
                 d2dContext = new SharpDX.Direct2D1.DeviceContext(device, SharpDX.Direct2D1.DeviceContextOptions.None);
             UpdateResources(backBuffer);
             rotator = BackgroundRotator.Current;
