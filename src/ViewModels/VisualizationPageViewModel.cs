@@ -318,10 +318,10 @@ namespace Obdera.ViewModels
 		private void StartTransitionTimer()
 		{
 			transitionTimer?.Cancel();
-			transitionTimer = ThreadPoolTimer.CreatePeriodicTimer(TransitionTimerTimerTick, TimeSpan.FromMilliseconds(20));
+			transitionTimer = ThreadPoolTimer.CreatePeriodicTimer(TransitionTimerTick, TimeSpan.FromMilliseconds(20));
 		}
 
-		private async void TransitionTimerTimerTick(ThreadPoolTimer timer)
+		private async void TransitionTimerTick(ThreadPoolTimer timer)
 		{
 			await UI.RunAsync(() =>
 			{
