@@ -48,7 +48,7 @@ namespace Obdera.Models.Visualizations
             FFT = new FFT(1024);
             InitCamera();
             InitDeviceResources();
-            InitContextResoureces();
+            InitContextResources();
 
             startTicks = DateTime.Now.Ticks;
 
@@ -88,7 +88,7 @@ namespace Obdera.Models.Visualizations
 
             base.SizeChanged(width, height);
 
-            InitContextResoureces();
+            InitContextResources();
 
             // The background keeps a reference to the back buffer, which is replaced on resize.
             customBackground.UpdateResources(backBufferTexture);
@@ -177,7 +177,7 @@ namespace Obdera.Models.Visualizations
             Utilities.Dispose(ref depthStencilView);
         }
 
-        private void InitContextResoureces()
+        private void InitContextResources()
         {
             depthStencilView = DepthHelper.CreateDepthStencilView(device, SwapChain.Description, backBufferTexture.Description);
 

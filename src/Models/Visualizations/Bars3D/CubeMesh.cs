@@ -18,7 +18,7 @@ public class CubeMesh : IDisposable
     // Unit cube centred on the origin, spanning -0.5 to 0.5 on each axis, with six vertices (two
     // triangles) per face. Per-face colours give top, sides and front/back different brightness.
     // Keep the vertex order within each triangle, since it sets the winding used for culling.
-    var k = new Vertex[]
+    var vertices = new Vertex[]
     {
         // Front
         new Vertex(-0.5f, -0.5f, -0.5f, new SharpDX.Color(0.7f)),
@@ -65,7 +65,7 @@ public class CubeMesh : IDisposable
     this.vertexBuffer = Buffer.Create(
       device,
       BindFlags.VertexBuffer,
-      k);
+      vertices);
   }
 
 
@@ -74,8 +74,8 @@ public class CubeMesh : IDisposable
     deviceContext.InputAssembler.PrimitiveTopology = PrimitiveTopology.TriangleList;
     // Stride is the size of Vertex and must agree with the offsets in the Bars3DShader input
     // layout.
-    var bingings = new VertexBufferBinding(this.vertexBuffer, Utilities.SizeOf<Vertex>(), 0);
-    deviceContext.InputAssembler.SetVertexBuffers(0, bingings);
+    var binding = new VertexBufferBinding(this.vertexBuffer, Utilities.SizeOf<Vertex>(), 0);
+    deviceContext.InputAssembler.SetVertexBuffers(0, binding);
   }
 
 
