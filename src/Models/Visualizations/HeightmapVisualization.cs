@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Windows.UI.Core;
 using DepthStencilClearFlags = SharpDX.Direct3D11.DepthStencilClearFlags;
+using PresentFlags = SharpDX.DXGI.PresentFlags;
 using PresentParameters = SharpDX.DXGI.PresentParameters;
 
 namespace Obdera.Models.Visualizations
@@ -113,17 +114,17 @@ namespace Obdera.Models.Visualizations
             }
             var result = FFT.fft(samples);
 
-            double curveTime = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
+            double dampingRatio = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
             if (SkippedFrames > 0)
             {
                 // Missed frames are decayed as well, so fading keeps pace with real time; with
                 // 0.85 and one skipped frame the factor is 0.7225.
-                curveTime = Math.Pow(curveTime, SkippedFrames + 1);
+                dampingRatio = Math.Pow(dampingRatio, SkippedFrames + 1);
             }
             for (int i = 0; i < spectrum.Length; i++)
             {
                 // Animate in decline
-                spectrum[i] = spectrum[i] > 0.1 ? spectrum[i] * curveTime : 0;
+                spectrum[i] = spectrum[i] > 0.1 ? spectrum[i] * dampingRatio : 0;
 
                 // Get average
                 double avg = 0;
@@ -241,7 +242,7 @@ namespace Obdera.Models.Visualizations
             renderMesh.Apply(deviceContext);
             RenderMesh(renderMesh);
 
-            TryPresent(0, 0, new PresentParameters());
+            TryPresent(0, PresentFlags.None, new PresentParameters());
         }
 
         private void RenderMesh(RenderMesh mesh)
