@@ -293,9 +293,8 @@ namespace Obdera.Models.Visualizations
                 M42 = 0.5f,
                 M44 = 1
             };
-            Matrix S = V * P * orthoSpace;
             lightViewProj = V * P;
-            shadowTransform = S;
+            shadowTransform = V * P * orthoSpace;
         }
 
         /// <summary>
