@@ -253,11 +253,10 @@ namespace Obdera.Models.Visualizations
                           0.5f, 0.5f, 0.0f, 1.0f
                       );
 
-            Matrix s = lightView * lightProj * toTexSpace;
             // The plain view-projection is for rendering the shadow map, while shadowTransform is
             // for sampling it in texture space.
             lightViewProj = lightView * lightProj;
-            shadowTransform = s;
+            shadowTransform = lightView * lightProj * toTexSpace;
         }
 
         private void ClearDeviceResources()
@@ -330,14 +329,14 @@ namespace Obdera.Models.Visualizations
             int indexBufferCounter = 0;
             for (int i = 0; i < max_quads; i++)
             {
-                var bits = 4 * i;
-                indices[indexBufferCounter++] = bits;
-                indices[indexBufferCounter++] = 1 + bits;
-                indices[indexBufferCounter++] = 2 + bits;
+                var firstVertex = 4 * i;
+                indices[indexBufferCounter++] = firstVertex;
+                indices[indexBufferCounter++] = 1 + firstVertex;
+                indices[indexBufferCounter++] = 2 + firstVertex;
 
-                indices[indexBufferCounter++] = 2 + bits;
-                indices[indexBufferCounter++] = 3 + bits;
-                indices[indexBufferCounter++] = bits;
+                indices[indexBufferCounter++] = 2 + firstVertex;
+                indices[indexBufferCounter++] = 3 + firstVertex;
+                indices[indexBufferCounter++] = firstVertex;
             }
             return new RenderMesh(device, vertices, indices);
         }
