@@ -131,10 +131,9 @@ namespace Obdera.Models.Visualizations
             // and brightness formulas assume values in 0..1.
             if (max > 1)
             {
-                var temp = max/1;
                 for (var i = 0; i < spectrum.Length; i++)
                 {
-                    spectrum[i] /= temp;
+                    spectrum[i] /= max;
                 }
             }
             UpdateRenderMesh();
