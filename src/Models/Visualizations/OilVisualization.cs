@@ -203,16 +203,16 @@ namespace Obdera.Models.Visualizations
             // other breaks the transform size.
             int length = spectrumLength * multiplier * 2;
             
-            Complex[] returns = ReadResampledSamples(length, 32000);
+            Complex[] samples = ReadResampledSamples(length, 32000);
 
             // When no samples are available the previous spectrum is left as it is, neither damped
             // nor cleared, so the visual freezes rather than dropping to zero.
-            if (returns == null || returns.Length == 0)
+            if (samples == null || samples.Length == 0)
             {
                 return;
             }
 
-            Complex[] result = FFT.fft(returns);
+            Complex[] result = FFT.fft(samples);
 
             // Damping ratio
             double damp = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
@@ -376,13 +376,12 @@ namespace Obdera.Models.Visualizations
                         color = emitterColors[k];
                     }
 
-                    // This is the remaining life, not the age. Over its last second a particle
-                    // fades out linearly through alpha.
-                    float age = particle.Lifetime - particle.TimeSinceStart;
+                    // Over its last second a particle fades out linearly through alpha.
+                    float timeLeft = particle.Lifetime - particle.TimeSinceStart;
 
-                    if (age < 1)
+                    if (timeLeft < 1)
                     {
-                        color.Alpha = age;
+                        color.Alpha = timeLeft;
                     }
 
                     // The multiply scales alpha as well as RGB, so louder bands also become more
