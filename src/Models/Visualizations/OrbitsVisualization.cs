@@ -43,7 +43,7 @@ namespace Obdera.Models.Visualizations
         /// Radians per second; angle advances by this times the real frame time, so orbit speed
         /// does not depend on frame rate.
         /// </summary>
-        private const float angle_delta = 1.0f * 1;
+        private const float angle_delta = 1.0f;
         private DateTime lastUpdateTime;
 
         private const int sphere_vertical = 15;
@@ -187,7 +187,7 @@ namespace Obdera.Models.Visualizations
             if (wave == null || wave.Length == 0)
                 return;
 
-            var oscStream = FFT.fft(wave);
+            var fftResult = FFT.fft(wave);
 
             double damping = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
             // Decay is applied once for each missed frame as well, so the falloff keeps the same
@@ -205,7 +205,7 @@ namespace Obdera.Models.Visualizations
                 for (int k = 0; k < multiplier; k++)
                 {
                     int position = i * multiplier + k;
-                    val += (oscStream[position] * FFT.HammingTable[position]).Magnitude;
+                    val += (fftResult[position] * FFT.HammingTable[position]).Magnitude;
                 }
 
                 val = val / multiplier;
@@ -252,7 +252,7 @@ namespace Obdera.Models.Visualizations
                 new SharpDX.Color(0.0f, 0.0f, 0.5f),
                 new SharpDX.Color(0.4f, 0.4f, 0.0f), 
                 new SharpDX.Color(0.3f, 0.0f, 0.5f), 
-                new SharpDX.Color(0.0f, 0.5f / 1f, 0.5f), 
+                new SharpDX.Color(0.0f, 0.5f, 0.5f), 
                 new SharpDX.Color(0.5f, 0.25f, 0.0f), 
                 new SharpDX.Color(0.1f, 0.1f, 0.1f), 
             };
@@ -380,7 +380,7 @@ namespace Obdera.Models.Visualizations
                 offscreen[i] = new SharpRenderTarget(device, (int)(Width / 2), (int)(Height / 2));
             }
 
-            this.viewport = new Viewport(0, 0, (int)Math.Ceiling((double)Width), (int)Math.Ceiling((double)Height));
+            this.viewport = new Viewport(0, 0, (int)Math.Ceiling(Width), (int)Math.Ceiling(Height));
         }
 
         private void Draw()
@@ -458,13 +458,13 @@ namespace Obdera.Models.Visualizations
 
             RenderSpheres();
 
-            var transfomr = new Obdera.Models.Visualizations.Cube.ConstantBuffers.TexturePerFrame
+            var texturePerFrame = new Obdera.Models.Visualizations.Cube.ConstantBuffers.TexturePerFrame
             {
                 ScreenSize = new Vector2(offscreen[0].Width, offscreen[0].Height),
                 Exposure = 1.8f + (float)spectrum[0] * 4f,
             };
 
-            deviceContext.UpdateSubresource(ref transfomr, textureShader.PerFrameBuffer);
+            deviceContext.UpdateSubresource(ref texturePerFrame, textureShader.PerFrameBuffer);
 
             for (int i = 0; i < 2; i++)
             {
