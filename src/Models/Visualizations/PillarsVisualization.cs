@@ -171,20 +171,20 @@ namespace Obdera.Models.Visualizations
 
             var transformed = FFT.fft(samples);
 
-            double DampingRatio = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
+            double dampingRatio = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
 
             if (SkippedFrames > 0)
             {
                 // Frames the timer skipped still decay. Example: 0.85 with two skipped frames
                 // gives 0.85^3 ≈ 0.614.
-                DampingRatio = Math.Pow(DampingRatio, SkippedFrames + 1);
+                dampingRatio = Math.Pow(dampingRatio, SkippedFrames + 1);
             }
 
             for (var x = 0; x < spectrum.Length; x++)
             {
                 // Values at or below 0.1 snap to zero so a band never decays forever towards an
                 // invisible level.
-                spectrum[x] = spectrum[x] > 0.1 ? spectrum[x] * DampingRatio : 0;
+                spectrum[x] = spectrum[x] > 0.1 ? spectrum[x] * dampingRatio : 0;
                 double val = 0;
                 for (int i = 0; i < multiplier; i++)
                 {
@@ -282,7 +282,7 @@ namespace Obdera.Models.Visualizations
             shader = new CylinderShader(device);
 
             cylinderMesh = new CylindersMesh(device);
-            sphereMesh = new SphereMesh(device, samplesPerMag, 24);
+            sphereMesh = new SphereMesh(device, 16, 24);
             var rasterizerDescription = RasterizerStateDescription.Default();
             rsDefault = new RasterizerState(device, rasterizerDescription);
             rasterizerDescription.CullMode = SharpDX.Direct3D11.CullMode.None;
@@ -418,14 +418,14 @@ namespace Obdera.Models.Visualizations
             // Culling is turned off for the pillars so their back faces also render.
             deviceContext.Rasterizer.State = rsCullNone;
 
-            var mesgesWorldMatrix = Matrix.Identity;
+            var cylindersWorldMatrix = Matrix.Identity;
 
             var perObject2 = new PerObject
             {
                 Material = materials[1],
-                World = mesgesWorldMatrix,
-                WorldInverseTranspose = Matrix.Transpose(Matrix.Invert(mesgesWorldMatrix)),
-                WorldViewProjection = mesgesWorldMatrix * camera.ViewMatrix * camera.Projection
+                World = cylindersWorldMatrix,
+                WorldInverseTranspose = Matrix.Transpose(Matrix.Invert(cylindersWorldMatrix)),
+                WorldViewProjection = cylindersWorldMatrix * camera.ViewMatrix * camera.Projection
             };
 
             perObject2.Transpose();

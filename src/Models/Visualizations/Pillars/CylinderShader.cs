@@ -45,7 +45,7 @@ namespace Obdera.Models.Visualizations.Pillars
             // assume a vertex of two packed three-float vectors.
             vertexLayout = new InputLayout(device, vertexByte, vertexDesc);
 
-            pixelShader = Tools.LoadPixelShader((global::SharpDX.Direct3D11.Device) device, "Visual-resources/Pillars/CubeMapPixel.fxo");
+            pixelShader = Tools.LoadPixelShader(device, "Visual-resources/Pillars/CubeMapPixel.fxo");
 
             // Default usage with no CPU access means these buffers cannot be mapped for writing.
             // Direct3D 11 rejects a constant buffer whose size is not a multiple of 16 bytes.
