@@ -224,7 +224,7 @@ namespace Obdera.Models.Visualizations
 
 			for (int i = 0; i < spectrumLength; i++)
 			{
-				var theta = (float)(2 * Math.PI / 64) * i;
+				var theta = (float)(2 * Math.PI / spectrumLength) * i;
 				cos[i] = (float)Math.Cos(theta);
 				sin[i] = (float)Math.Sin(theta);
 			}
