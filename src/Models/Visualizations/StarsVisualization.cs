@@ -119,7 +119,7 @@ namespace Obdera.Models.Visualizations
         {
             // 256 * 2 = 512 samples are read, matching the FFT size set in Start, and 128 bins * 2
             // per bin also consume exactly the first 256 FFT results.
-            PopulateSpectrum(2);
+            PopulateSpectrum(samplesPerMag);
 
             var max = spectrum.Max();
             // Rescales so the loudest bin is at most 3, which caps star size at 1.5 + 3 * 10 =
@@ -394,7 +394,7 @@ namespace Obdera.Models.Visualizations
         void InitContextResources()
         {
             // 60 degree vertical field of view; the far plane of 1000 matches the particle bounds.
-            camera.Projection = SharpDX.Matrix.PerspectiveFovLH((float)(Math.PI / 3.0f), (float)(Width / Height), 0.01f, 1000.0f);
+            camera.Projection = SharpDX.Matrix.PerspectiveFovLH((float)(Math.PI / 3.0f), Width / Height, 0.01f, 1000.0f);
 
             var viewport = new Viewport(0, 0, (int)Math.Ceiling(Width), (int)Math.Ceiling(Height), 0.0f, 1.0f);
             deviceContext.Rasterizer.SetViewport(viewport);
@@ -415,8 +415,8 @@ namespace Obdera.Models.Visualizations
 
             var totalMatrix = camera.ViewMatrix * camera.Projection;
 
-            var _cb = new PerFrame(totalMatrix);
-            deviceContext.UpdateSubresource(ref _cb, shader.PerFrameBuffer);
+            var perFrame = new PerFrame(totalMatrix);
+            deviceContext.UpdateSubresource(ref perFrame, shader.PerFrameBuffer);
 
             shader.Apply(deviceContext);
 
