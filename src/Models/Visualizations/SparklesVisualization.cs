@@ -290,14 +290,14 @@ namespace Obdera.Models.Visualizations {
             var specAverage = (float)spectrum.Average();
             // The bass bin and the overall level both enlarge the emitter sprite.
             var size = .5f + (float)spectrum[0] * 2 + specAverage;
-            foreach (var pm in particleSystem.Emitters) { //only one
+            foreach (var emitter in particleSystem.Emitters) { //only one
                 var color = Color.White;
                 // The texture atlas is split into quarters along u. The emitter uses the 0..0.25
                 // strip.
-                renderMesh.Vertices[vertexCount++] = new Vertex(new Vector3(-size, size, 0) + pm.Position, new Vector2(0, 0), color);
-                renderMesh.Vertices[vertexCount++] = new Vertex(new Vector3(size, size, 0) + pm.Position, new Vector2(0.25f, 0), color);
-                renderMesh.Vertices[vertexCount++] = new Vertex(new Vector3(size, -size, 0) + pm.Position, new Vector2(0.25f, 1), color);
-                renderMesh.Vertices[vertexCount++] = new Vertex(new Vector3(-size, -size, 0) + pm.Position, new Vector2(0, 1), color);
+                renderMesh.Vertices[vertexCount++] = new Vertex(new Vector3(-size, size, 0) + emitter.Position, new Vector2(0, 0), color);
+                renderMesh.Vertices[vertexCount++] = new Vertex(new Vector3(size, size, 0) + emitter.Position, new Vector2(0.25f, 0), color);
+                renderMesh.Vertices[vertexCount++] = new Vertex(new Vector3(size, -size, 0) + emitter.Position, new Vector2(0.25f, 1), color);
+                renderMesh.Vertices[vertexCount++] = new Vertex(new Vector3(-size, -size, 0) + emitter.Position, new Vector2(0, 1), color);
                 particleCount++;
             }
 
