@@ -111,8 +111,8 @@ namespace Obdera.Models.Visualizations
                 double magTmp = 0;
                 for (int j = 0; j < multiplier; j++)
                 {
-                    int count = i * multiplier + j;
-                    magTmp += (fftRes[count] * FFT.HammingTable[count]).Magnitude;
+                    int index = i * multiplier + j;
+                    magTmp += (fftRes[index] * FFT.HammingTable[index]).Magnitude;
                 }
                 magTmp /= multiplier;
 

@@ -5,7 +5,7 @@ using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using SharpDX.Direct2D1;
 using Device = SharpDX.Direct3D11.Device;
-using Device1 = SharpDX.Direct2D1.Device;
+using D2DDevice = SharpDX.Direct2D1.Device;
 
 namespace Obdera.Models.Visualizations.Tunnel
 {
@@ -26,7 +26,7 @@ namespace Obdera.Models.Visualizations.Tunnel
         public LampsRenderer(Device d3dDevice, Texture2D texture)
         {
             using (var dxgiDevice = d3dDevice.QueryInterface<SharpDX.DXGI.Device>())
-            using (var device = new Device1(dxgiDevice))
+            using (var device = new D2DDevice(dxgiDevice))
                 d2dContext = new SharpDX.Direct2D1.DeviceContext(device, DeviceContextOptions.None);          
 
             // Upadate texture 

@@ -45,7 +45,7 @@ namespace Obdera.Models.Visualizations.Tunnel
                 BindFlags = BindFlags.VertexBuffer,
                 Usage = ResourceUsage.Dynamic,
                 CpuAccessFlags = CpuAccessFlags.Write,
-                SizeInBytes = 20 * vertices.Length // sizeof(Vertex)
+                SizeInBytes = Vertex.Stride * vertices.Length
             };
 
             vertexBuffer = Buffer.Create(device, vertices, vertexBufferDesciption);
@@ -98,15 +98,15 @@ namespace Obdera.Models.Visualizations.Tunnel
 
                 double angle = 0.15707963267948966 * i;
 
-                double _tmpX = 3.0 * Math.Cos(angle) - 4.0 * Math.Sin(counter / 29) -
+                double ringX = 3.0 * Math.Cos(angle) - 4.0 * Math.Sin(counter / 29) -
                                Math.Cos(counter / 13);
-                double _tmpY = 3.0 * Math.Sin(angle) - 3.0 * Math.Cos(counter / 33) -
+                double ringY = 3.0 * Math.Sin(angle) - 3.0 * Math.Cos(counter / 33) -
                                Math.Sin(counter / 17);
 
                 for (int j = 0; j < tunnel_len; ++j)
                 {
-                    double x = _tmpX + 2.5 * Math.Sin((counter + 2 * j) / 29) + Math.Cos((counter + 2 * j) / 13);
-                    double y = _tmpY + 2.5 * Math.Cos((counter + 2 * j) / 33) + Math.Sin((counter + j) / 17);
+                    double x = ringX + 2.5 * Math.Sin((counter + 2 * j) / 29) + Math.Cos((counter + 2 * j) / 13);
+                    double y = ringY + 2.5 * Math.Cos((counter + 2 * j) / 33) + Math.Sin((counter + j) / 17);
                     points[i, j] = new Vector3((float)x, (float)y, j);
                 }
             }
@@ -118,20 +118,20 @@ namespace Obdera.Models.Visualizations.Tunnel
 
             int backward = this.BackwardMoving ? -1 : 1;
 
-            float tmpTexture = counter * texture_speed * backward;
+            float textureOffset = counter * texture_speed * backward;
 
             for (int k = 0; k < tunnel_len - 1; ++k)
             {
                 // The texture repeats every 48 rings along the tunnel.
-                float sTexture1 = (float)k / 48 + tmpTexture;
-                float sTexture2 = (float)(k + 1) / 48 + tmpTexture;
+                float sTexture1 = (float)k / 48 + textureOffset;
+                float sTexture2 = (float)(k + 1) / 48 + textureOffset;
 
                 for (int i = 0; i < segment_count; ++i)
                 {
                     // One texture width wraps once around the ring. Every 50 counter units it
                     // turns by one segment.
-                    float hTexture1 = (i + (float)counter / 50.0f) / 40.0f;
-                    float hTexture2 = (i + 1 + (float)counter / 50.0f) / 40.0f;
+                    float hTexture1 = (i + counter / 50.0f) / 40.0f;
+                    float hTexture2 = (i + 1 + counter / 50.0f) / 40.0f;
 
                     var a = new Vertex(points[i, k + 1], new Vector2(hTexture1, sTexture2)); // elev. abajo  | esq1
                     var b = new Vertex(points[i + 1, k + 1], new Vector2(hTexture2, sTexture2)); // elev. ariba | esq2
