@@ -26,7 +26,7 @@ namespace Obdera.Models.Visualizations
         private bool isCustomLampColor;
 
         /// <summary>
-        /// Цвет <see cref="Obdera.Models.Visualizations.TunnelEffect"/>, определённый непосред-ственно пользователем.
+        /// Цвет <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>, определённый непосред-ственно пользователем.
         /// </summary>
         private Color lampColor;
 
@@ -38,13 +38,13 @@ namespace Obdera.Models.Visualizations
         private bool isCustomTunnelColor;
 
         /// <summary>
-        /// Цвет стенок эффекта <see cref="Obdera.Models.Visualizations.TunnelEffect"/>, определённый
+        /// Цвет стенок эффекта <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>, определённый
         /// непосредст-венно пользователем.
         /// </summary>
         private Color tunnelColor;
 
         /// <summary>
-        /// Период изменения цвета в случае отказа пользователя от фиксированного цвета лампы <see cref="Obdera.Models.Visualizations.TunnelEffect"/>,
+        /// Период изменения цвета в случае отказа пользователя от фиксированного цвета лампы <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>,
         /// а также в случае отказа пользователя от фиксированного прочего цвета.
         /// </summary>
         private TimeSpan changeTunnelColorPeriod;
@@ -95,11 +95,11 @@ namespace Obdera.Models.Visualizations
         }
 
         /// <summary>
-        /// Получает или задаёт цвет <see cref="Obdera.Models.Visualizations.TunnelEffect"/>, определённый непосредственно
+        /// Получает или задаёт цвет <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>, определённый непосредственно
         /// пользователем.
         /// </summary>
         /// <value>
-        /// Цвет <see cref="Obdera.Models.Visualizations.TunnelEffect"/>, определённый непосредственно пользователем.
+        /// Цвет <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>, определённый непосредственно пользователем.
         /// </value>
         public Color LampColor
         {
@@ -138,11 +138,11 @@ namespace Obdera.Models.Visualizations
         }
 
         /// <summary>
-        /// Получает или задаёт цвет стенок эффекта <see cref="Obdera.Models.Visualizations.TunnelEffect"/>, определённый
+        /// Получает или задаёт цвет стенок эффекта <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>, определённый
         /// непосредст-венно пользователем.
         /// </summary>
         /// <value>
-        /// Цвет стенок эффекта <see cref="Obdera.Models.Visualizations.TunnelEffect"/>, определённый непосредственно
+        /// Цвет стенок эффекта <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>, определённый непосредственно
         /// пользователем.
         /// </value>
         public Color TunnelColor
@@ -161,12 +161,12 @@ namespace Obdera.Models.Visualizations
 
         /// <summary>
         /// Получает или задаёт период изменения цвета в случае отказа пользователя от фиксированного цвета лампы
-        /// <see cref="Obdera.Models.Visualizations.TunnelEffect"/>, а также в случае отказа пользователя от
+        /// <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>, а также в случае отказа пользователя от
         /// фиксированного прочего цвета.
         /// </summary>
         /// <value>
         /// Период изменения цвета в случае отказа пользователя от фиксированного цвета лампы
-        /// <see cref="Obdera.Models.Visualizations.TunnelEffect"/>, а также в случае отказа пользователя от
+        /// <see cref="Obdera.Models.Visualizations.TunnelVisualization"/>, а также в случае отказа пользователя от
         /// фиксированного прочего цвета.
         /// </value>
         public TimeSpan ChangeTunnelColorPeriod
