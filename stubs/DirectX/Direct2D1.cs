@@ -36,13 +36,6 @@ namespace SharpDX.Direct2D1
         Round = 2,
     }
 
-    /// <summary>Stands only as the target of an alias the code declares.</summary>
-    [System.Flags]
-    public enum FilterFlags
-    {
-        None = 0,
-    }
-
     public struct StrokeStyleProperties
     {
         public CapStyle StartCap;

@@ -12,7 +12,6 @@ namespace Obdera.Models.Visualizations
     using System.Numerics;
     using System.Threading.Tasks;
     using Windows.Storage;
-    using DW = SharpDX.DirectWrite;
     using Vector3 = SharpDX.Vector3;
 
     /// <summary>

@@ -17,7 +17,6 @@ using Device = SharpDX.Direct3D11.Device;
 using DeviceContext = SharpDX.Direct3D11.DeviceContext;
 using Vector2 = SharpDX.Vector2;
 using Vector3 = SharpDX.Vector3;
-using FilterFlags = SharpDX.Direct2D1.FilterFlags;
 
 
 namespace Obdera.Models.Visualizations
