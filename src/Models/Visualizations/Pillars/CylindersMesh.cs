@@ -65,7 +65,7 @@ namespace Obdera.Models.Visualizations.Pillars
                 BindFlags = BindFlags.VertexBuffer,
                 Usage = ResourceUsage.Dynamic,
                 CpuAccessFlags = CpuAccessFlags.Write,
-                SizeInBytes = 24 * vertices.Length,
+                SizeInBytes = Utilities.SizeOf<Vertex>() * vertices.Length,
             };
 
             vertexBuffer = Buffer.Create(device, vertices, bufferDescription);
