@@ -199,10 +199,10 @@ namespace Obdera.Models.Visualizations
                     {
                         // The loop stops before the last dot, so the closing segment back to the
                         // first dot is never reached and the chain stays open.
-                        for (int i = 0; i < dots.СurrentDots.Count - 1; i++)
+                        for (int i = 0; i < dots.CurrentDots.Count - 1; i++)
                         {
-                            var a = dots.СurrentDots[i];
-                            var b = i == dots.СurrentDots.Count - 1 ? dots.СurrentDots[0] : dots.СurrentDots[i + 1];
+                            var a = dots.CurrentDots[i];
+                            var b = i == dots.CurrentDots.Count - 1 ? dots.CurrentDots[0] : dots.CurrentDots[i + 1];
 
                             // Segments read the spectrum from its end backwards, so the first
                             // segment uses the highest bin; this needs no more than 128 segments.

@@ -20,11 +20,7 @@ namespace Obdera.Models.Visualizations.Shared
 		private float Height;
 		private Vector2 center;
 
-		/// <summary>
-		/// The name starts with a Cyrillic letter, so it must be typed that way wherever it is
-		/// used.
-		/// </summary>
-		public IList<Vector2> СurrentDots { get; private set; }
+		public IList<Vector2> CurrentDots { get; private set; }
 
 		public DotsChain(float width, float height)
 		{
@@ -32,7 +28,7 @@ namespace Obdera.Models.Visualizations.Shared
 			Height = height;
 			center = new Vector2(width / 2, height / 2);
 			dotsType = (byte)Common.Utilities.Random.Next(dotsTypeCount);
-			СurrentDots = InitDots();
+			CurrentDots = InitDots();
 			targetDots = InitDots();
 			dotsChangedTime = DateTime.Now;
 		}
@@ -56,20 +52,20 @@ namespace Obdera.Models.Visualizations.Shared
 		public void CalculatePositions()
 		{
 			// Calculating dots position
-			for (var i = 0; i < СurrentDots.Count; i++)
+			for (var i = 0; i < CurrentDots.Count; i++)
 			{
 				// Each call moves a dot one 25th of the remaining gap, so the motion slows as it
 				// nears the target.
-				var forCalculating = (targetDots[i] - СurrentDots[i]) / 25.0f;
+				var step = (targetDots[i] - CurrentDots[i]) / 25.0f;
 				// Once both parts of the step fall under 1/16, the dot snaps to the target so the
 				// approach ends.
-				if (Math.Abs(forCalculating.X) < 1 / 16.0 && Math.Abs(forCalculating.Y) < 1 / 16.0)
+				if (Math.Abs(step.X) < 1 / 16.0 && Math.Abs(step.Y) < 1 / 16.0)
 				{
-					СurrentDots[i] = targetDots[i];
+					CurrentDots[i] = targetDots[i];
 				}
 				else
 				{
-					СurrentDots[i] += forCalculating;
+					CurrentDots[i] += step;
 				}
 			}
 
