@@ -306,10 +306,10 @@ namespace Obdera.Models.Visualizations
 		}
 		void DrawCenterCircle(CanvasDrawingSession ds)
 		{
-			Vector2 first_o = new Vector2(),
-				first_i = new Vector2(),
-				fo = new Vector2(),
-				fi = new Vector2();
+			Vector2 previousInner = new Vector2(),
+				previousOuter = new Vector2(),
+				firstInner = new Vector2(),
+				firstOuter = new Vector2();
 
 			for (int i = 0; i < spectrum.Length; i++)
 			{
@@ -317,34 +317,34 @@ namespace Obdera.Models.Visualizations
 				// centre.
 				var len = (float)Math.Min(spectrum[i] / 2.0 * baseRadius, baseRadius);
 
-				var i_o = new Vector2(center.X + (baseRadius - len) * cos[i], center.Y + (baseRadius - len) * sin[i]);
-				var o_o = new Vector2(center.X + (baseRadius + len) * cos[i], center.Y + (baseRadius + len) * sin[i]);
+				var inner = new Vector2(center.X + (baseRadius - len) * cos[i], center.Y + (baseRadius - len) * sin[i]);
+				var outer = new Vector2(center.X + (baseRadius + len) * cos[i], center.Y + (baseRadius + len) * sin[i]);
 
-				ds.DrawLine(i_o, o_o, Colors.White);
+				ds.DrawLine(inner, outer, Colors.White);
 
 				if (i == 0)
 				{
 					// The first bin's endpoints are kept so that the last bin can close the ring
 					// back to them.
-					fo = i_o;
-					fi = o_o;
+					firstInner = inner;
+					firstOuter = outer;
 				}
 				else
 				{
 					// Adjacent bins are joined, inner ends to inner ends and outer ends to outer
 					// ends, to form two outlines.
-					ds.DrawLine(first_o, i_o, Colors.White, 2);
-					ds.DrawLine(first_i, o_o, Colors.White, 2);
+					ds.DrawLine(previousInner, inner, Colors.White, 2);
+					ds.DrawLine(previousOuter, outer, Colors.White, 2);
 				}
-				first_o = i_o;
-				first_i = o_o;
+				previousInner = inner;
+				previousOuter = outer;
 
 				// Closing is done inside the loop. It assumes spectrum.Length equals
 				// spectrumLength.
 				if (i == spectrumLength - 1)
 				{
-					ds.DrawLine(first_o, fo, Colors.White, 2);
-					ds.DrawLine(first_i, fi, Colors.White, 2);
+					ds.DrawLine(previousInner, firstInner, Colors.White, 2);
+					ds.DrawLine(previousOuter, firstOuter, Colors.White, 2);
 				}
 			}
 		}
