@@ -274,7 +274,7 @@ namespace Obdera.Models.Visualizations
                     int idx = i * multiplier + j;
                     // Each bar is the Hamming-weighted mean magnitude of `multiplier` adjacent FFT
                     // bins. Only the first half of the bins is read.
-                    sum += (double)(complex[idx] * (System.Numerics.Complex)FFT.HammingTable[idx]).Magnitude;
+                    sum += (complex[idx] * (System.Numerics.Complex)FFT.HammingTable[idx]).Magnitude;
                 }
                 sum /= multiplier;
                 if (spectrum[i] < sum)
@@ -344,7 +344,7 @@ namespace Obdera.Models.Visualizations
                     if (customBackground.IsActive)
                     {
                         customBackground.Draw(ds, Width, Height);
-                        using (var background = new CanvasSolidColorBrush(SwapChain, (Color)Color.FromArgb(150, 0, 0, 0)))
+                        using (var background = new CanvasSolidColorBrush(SwapChain, Color.FromArgb(150, 0, 0, 0)))
                         {
                             ds.FillRectangle(0, 0, Width, Height, backBrush, background);
                         }

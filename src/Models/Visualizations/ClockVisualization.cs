@@ -233,7 +233,7 @@ namespace Obdera.Models.Visualizations
                 var ypos = Height / 9.0f;
                 // Spreads the samples across the full width; samples.Length - 1 gaps end the last
                 // point at the right edge.
-                float xstep = Width / (float)(samples.Length - 1);
+                float xstep = Width / (samples.Length - 1);
 
                 for (int k = 0; k < 5; ++k)
                 {

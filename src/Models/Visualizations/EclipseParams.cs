@@ -145,7 +145,7 @@ namespace Obdera.Models.Visualizations
             // With no stored value the defaults are kept unchanged.
             if (set.ContainsKey("eclipse.clrs"))
             {
-                var dataString = ((string)Convert.ToString(set["eclipse.clrs"], System.Globalization.CultureInfo.InvariantCulture));
+                var dataString = Convert.ToString(set["eclipse.clrs"], System.Globalization.CultureInfo.InvariantCulture);
                 // Empty entries are dropped, so ",," does not shift later colours to earlier
                 // slots.
                 var colorStrings = dataString.Split(",".ToCharArray(),

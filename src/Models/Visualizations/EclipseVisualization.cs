@@ -215,7 +215,7 @@ namespace Obdera.Models.Visualizations
                     customBackground.Draw(ds, Width, Height);
                 else
                 {
-                    var targetSize = Utilities.CalculateProportionalImageRect((float)Width, (float)Height, backgroundImage.Bounds);
+                    var targetSize = Utilities.CalculateProportionalImageRect(Width, Height, backgroundImage.Bounds);
                     ds.DrawImage(backgroundImage, targetSize);
                 }
                 var bassMagnitude = (float)spectrum[0];

@@ -413,7 +413,7 @@ namespace Obdera.Models.Visualizations
         {
             // One horizontal stripe per bar stacked from the bottom; height is rounded up so
             // stripes leave no gaps.
-            float sizeX = (float)Math.Ceiling(this.Height / (float)spectrum.Length);
+            float sizeX = (float)Math.Ceiling(this.Height / spectrum.Length);
             
             for (int i = 0; i < spectrum.Length; i++)
             {
@@ -434,7 +434,7 @@ namespace Obdera.Models.Visualizations
             float r = average * scale * 75;
             Color color = colorRotator.Color;
             color.A = 195;
-            ds.FillEllipse((Vector2)center, r, r, color);
+            ds.FillEllipse(center, r, r, color);
 
             ds.Blend = CanvasBlend.Add;
             int index = GetIndexOfMaxValue(spectrum);
@@ -444,7 +444,7 @@ namespace Obdera.Models.Visualizations
             // Inner ring radius grows with the position of the loudest bar: bar 64 of 128 gives
             // r/2.
             float offset = r * index / spectrum.Length;
-            ds.DrawCircle(center, (float)offset, Color.FromArgb(255, valColor, valColor, valColor), strokeSize);
+            ds.DrawCircle(center, offset, Color.FromArgb(255, valColor, valColor, valColor), strokeSize);
             ds.DrawCircle(center, r + offset + scale, Color.FromArgb(255, valColor, valColor, valColor), 0.25f * scale);
         }
 

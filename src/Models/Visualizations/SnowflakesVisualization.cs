@@ -85,7 +85,7 @@ namespace Obdera.Models.Visualizations
         /// </summary>
         public Uri IconPath
         {
-            get { return new Uri("ms-appx:///Visual-resources/Snowflakes/Snowflakes.png"); ; }
+            get { return new Uri("ms-appx:///Visual-resources/Snowflakes/Snowflakes.png"); }
         }
 
         /// <summary>

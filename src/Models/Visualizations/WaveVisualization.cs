@@ -90,7 +90,7 @@ namespace Obdera.Models.Visualizations
             var width = parameters.IsMirrored ? Width / 2 : Width;
             step = width / visibleFreqCount;
             lineWidth = (int)Math.Ceiling(step / 3);
-            loopStep = (int)Math.Ceiling((float)visibleFreqCount / width * 2);
+            loopStep = (int)Math.Ceiling(visibleFreqCount / width * 2);
         }
 
         protected override async Task TimerTick()

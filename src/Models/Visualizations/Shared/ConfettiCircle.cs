@@ -112,7 +112,7 @@ namespace Obdera.Models.Visualizations.Shared
                 }
             }
 
-            return Color.FromArgb((byte)alfa, (byte)red, (byte)green, (byte)blue);
+            return Color.FromArgb((byte)alfa, red, green, blue);
         }
     }
 }
