@@ -149,8 +149,8 @@ namespace Obdera.Models.Visualizations
 
         private void PopulateSpectrum()
         {
-            int timeData = spectrumLength * 2;
-            samples = ReadResampledSamples(timeData, 32000);
+            int sampleCount = spectrumLength * 2;
+            samples = ReadResampledSamples(sampleCount, 32000);
 
             if (samples != null && samples.Length > 0)
             {

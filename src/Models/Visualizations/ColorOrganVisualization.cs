@@ -105,8 +105,8 @@ namespace Obdera.Models.Visualizations
         private void PopulateSpectrum(int multiplier)
         {
             // Requests 8*32*2 = 512 samples, which matches the FFT size.
-            int timeData = 8 * multiplier * 2;
-            var samples = ReadResampledSamples(timeData, 32000);
+            int sampleCount = spectrumLength * multiplier * 2;
+            var samples = ReadResampledSamples(sampleCount, 32000);
 
             if (samples != null && samples.Length > 0)
             {

@@ -143,8 +143,7 @@ namespace Obdera.Models.Visualizations
         protected override async Task TimerTick()
         {
             // Eight FFT bins are averaged per beam.
-            const int multiplier = 8;
-            PopulateSpectrum(multiplier);
+            PopulateSpectrum(samplesPerMag);
             // Scale the spectrum down so that its highest value is at most 0.5
             double maxSpectrumFFT = spectrum.Max();
             // Only loud frames are scaled. For example, a max of 1.0 gives k = 2 and halves every

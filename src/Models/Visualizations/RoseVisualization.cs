@@ -46,7 +46,7 @@ namespace Obdera.Models.Visualizations
 
             parameters = new RoseParams();
 
-            spectrum = new double[8];
+            spectrum = new double[spectrumLength];
             FFT = new FFT(256);
 
             // InitColors reads parameters, so parameters must be assigned first.
@@ -160,8 +160,8 @@ namespace Obdera.Models.Visualizations
         {
             // 8 × 16 × 2 = 256 samples, matching FFT(256); band index x*16+i reaches at most bin
             // 127.
-            var samples_count = 8 * multiplier * 2;
-            var samples = ReadResampledSamples(samples_count, 32000);
+            var sampleCount = spectrumLength * multiplier * 2;
+            var samples = ReadResampledSamples(sampleCount, 32000);
 
             if (samples == null || samples.Length == 0)
                 return;

@@ -131,7 +131,7 @@ namespace Obdera.Models.Visualizations
         {
             if (renderMode != RenderMode.Disabled)
             {
-                PopulateSpectrum(8);
+                PopulateSpectrum(samplesPerMag);
 
                 var delta = (DateTime.Now - startDate);
                 var max = (float)delta.TotalSeconds;
