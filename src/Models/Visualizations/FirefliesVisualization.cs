@@ -118,18 +118,18 @@ namespace Obdera.Models.Visualizations
             }
             var result = FFT.fft(samples);
 
-            double curveTime = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.8;
+            double dampingRatio = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.8;
             if (SkippedFrames > 0)
             {
                 // Applies the per-frame decay once for each missed frame as well, so the fall rate
                 // follows elapsed time rather than frame count; with 0.8 and two skipped frames
                 // the factor is 0.8^3 = 0.512.
-                curveTime = Math.Pow(curveTime, SkippedFrames + 1);
+                dampingRatio = Math.Pow(dampingRatio, SkippedFrames + 1);
             }
             for (int i = 0; i < spectrum.Length; i++)
             {
                 // Animate in decline
-                spectrum[i] = spectrum[i] > 0.1 ? spectrum[i] * curveTime : 0;
+                spectrum[i] = spectrum[i] > 0.1 ? spectrum[i] * dampingRatio : 0;
 
                 // Get average
                 double avg = 0;

@@ -194,8 +194,8 @@ namespace Obdera.Models.Visualizations
                 using (var list = new CanvasCommandList(drawingSession))
                 using (var blurredList = new CanvasCommandList(drawingSession))
                 {
-                    using (var dse = blurredList.CreateDrawingSession())
-                    using (var dsl = list.CreateDrawingSession())
+                    using (var blurredDs = blurredList.CreateDrawingSession())
+                    using (var listDs = list.CreateDrawingSession())
                     {
                         // The loop stops before the last dot, so the closing segment back to the
                         // first dot is never reached and the chain stays open.
@@ -212,18 +212,18 @@ namespace Obdera.Models.Visualizations
                             // and anything from about 0.67 up draws the full segment.
                             var dampingScale = (float)Math.Min(frequency * 1.5, 1);
 
-                            var normal = (b - a); 
-                            var line = new Vector2(a.X + normal.X / 2, a.Y + normal.Y / 2);
+                            var segment = (b - a); 
+                            var middle = new Vector2(a.X + segment.X / 2, a.Y + segment.Y / 2);
                             // The line is centred on the midpoint between the two dots and
                             // shortened by dampingScale, so silence leaves a round dot of at least
                             // width 1.
-                            var offset1 = (line - normal * dampingScale / 2);
-                            var offset2 = (line + normal * dampingScale / 2);
+                            var offset1 = (middle - segment * dampingScale / 2);
+                            var offset2 = (middle + segment * dampingScale / 2);
                             
                             // The sharp line is wider than the blurred one; the blurred copy is
                             // drawn first so the sharp lines sit on top of the haze.
-                            dsl.DrawLine(offset1, offset2, colorRotator.Color, Math.Max(dampingScale * 60 * resolutionScale, 1), strokeStyle);
-                            dse.DrawLine(offset1, offset2, colorRotator.Color, Math.Max(dampingScale * 25 * resolutionScale, 1), strokeStyle);
+                            listDs.DrawLine(offset1, offset2, colorRotator.Color, Math.Max(dampingScale * 60 * resolutionScale, 1), strokeStyle);
+                            blurredDs.DrawLine(offset1, offset2, colorRotator.Color, Math.Max(dampingScale * 25 * resolutionScale, 1), strokeStyle);
                         }
                     }
 

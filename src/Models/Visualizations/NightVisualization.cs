@@ -160,22 +160,22 @@ namespace Obdera.Models.Visualizations
                     // towards it.
                     spectrum[i] = (spectrum[i] > 0.1) ? spectrum[i] * dampingRatio : 0;
 
-                    double magMin = 0;
+                    double magnitude = 0;
 
                     for (int j = 0; j < multiplier; j++)
                     {
                         // Bin k runs over 0 to 255 (64 bars times 4 bins), which stays inside the
                         // first half of the 512-point FFT result.
                         int k = i * multiplier + j;
-                        magMin += (result[k] * FFT.HammingTable[k]).Magnitude;
+                        magnitude += (result[k] * FFT.HammingTable[k]).Magnitude;
                     }
 
-                    magMin /= multiplier;
+                    magnitude /= multiplier;
 
                     // A bar only jumps up to a louder value; otherwise it keeps the decayed value,
                     // so peaks fall smoothly.
-                    if (spectrum[i] < magMin)
-                        spectrum[i] = magMin;
+                    if (spectrum[i] < magnitude)
+                        spectrum[i] = magnitude;
                 }
             }
         }

@@ -63,9 +63,9 @@ namespace Obdera.Models.Visualizations
             {
                 // Maps index i to an angle where half the visible count spans PI; with 217 bins
                 // the integer half is 108, so indices 0..216 cover just over a full turn.
-                var deg = (i * Math.PI) / (visibleFreqCount / 2);
-                cos[i] = Math.Cos(deg);
-                sin[i] = Math.Sin(deg);
+                var angle = (i * Math.PI) / (visibleFreqCount / 2);
+                cos[i] = Math.Cos(angle);
+                sin[i] = Math.Sin(angle);
             }
 
             angleShift = 0;
@@ -224,8 +224,8 @@ namespace Obdera.Models.Visualizations
         {
             var imageBrush = GenerateNoiseBrush(ds);
 
-            var bottom = Width / 2;
-            var left = Height / 2;
+            var centerX = Width / 2;
+            var centerY = Height / 2;
 
             // Calculate the maximum length for the visualization
             var maxLength = Math.Min(Width, Height) / 4;
@@ -235,7 +235,7 @@ namespace Obdera.Models.Visualizations
 
             shadowBrush.RadiusX = intensity;
             shadowBrush.RadiusY = intensity;
-            ds.FillCircle(bottom, left, intensity, shadowBrush);
+            ds.FillCircle(centerX, centerY, intensity, shadowBrush);
 
             // Draw only the half of the screen, second half will be a copy of it
             for (var freqIdx = 0; freqIdx < visibleFreqCount; freqIdx++)
@@ -249,9 +249,9 @@ namespace Obdera.Models.Visualizations
                     var spectrumLook = j * (visibleFreqCount / 2);
                     var targetAngle = (freqIdx + angleShift / 8 + spectrumLook) % visibleFreqCount;
 
-                    var x = (float)(bottom + length * cos[targetAngle]);
-                    var y = (float)(left + length * sin[targetAngle]);
-                    ds.DrawLine(bottom, left, x, y, imageBrush, 4);
+                    var x = (float)(centerX + length * cos[targetAngle]);
+                    var y = (float)(centerY + length * sin[targetAngle]);
+                    ds.DrawLine(centerX, centerY, x, y, imageBrush, 4);
                 }
             }
 

@@ -134,8 +134,8 @@ namespace Obdera.Models.Visualizations
                 PopulateSpectrum(samplesPerMag);
 
                 var delta = (DateTime.Now - startDate);
-                var max = (float)delta.TotalSeconds;
-                pixelShader.Properties["time"] = max;
+                var time = (float)delta.TotalSeconds;
+                pixelShader.Properties["time"] = time;
             }
             await UI.RunAsync(DrawHandlingDeviceLost);
         }
@@ -153,7 +153,7 @@ namespace Obdera.Models.Visualizations
                 return;
 
             //do fft
-            Complex[] y = FFT.fft(samples);
+            Complex[] fftResult = FFT.fft(samples);
 
             //precalculate damping ratio
             double damper = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.8;
@@ -175,7 +175,7 @@ namespace Obdera.Models.Visualizations
                 {
                     //equalize and find magnitude
                     int idx = i * multiplier + j;
-                    mag += (y[idx] * FFT.HammingTable[idx]).Magnitude;
+                    mag += (fftResult[idx] * FFT.HammingTable[idx]).Magnitude;
                 }
                 //find average magnitude
                 mag /= multiplier;

@@ -134,9 +134,9 @@ namespace Obdera.Models.Visualizations
 
                     if (parameters.GlowEnabled)
                     {
-                        using (var objBlackAndWhite = new CanvasCommandList(drawingSession))
+                        using (var glowList = new CanvasCommandList(drawingSession))
                         {
-                            using (var clds = objBlackAndWhite.CreateDrawingSession())
+                            using (var glowDs = glowList.CreateDrawingSession())
                             using (var ds = commandList.CreateDrawingSession())
                             {
                                 if (parameters.IsMirrored)
@@ -144,8 +144,8 @@ namespace Obdera.Models.Visualizations
                                     {
                                         var height = (float)Math.Min(spectrum[i] * Height / 12, Height);
                                         var pos = i * step;
-                                        clds.FillRectangle(Width / 2 + pos - lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
-                                        clds.FillRectangle(Width / 2 - pos - lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
+                                        glowDs.FillRectangle(Width / 2 + pos - lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
+                                        glowDs.FillRectangle(Width / 2 - pos - lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
                                         ds.FillRectangle(Width / 2 + pos, halfHeight - height / 2, lineWidth, height, colorRotator.Color);
                                         ds.FillRectangle(Width / 2 - pos, halfHeight - height / 2, lineWidth, height, colorRotator.Color);
                                     }
@@ -154,21 +154,21 @@ namespace Obdera.Models.Visualizations
                                     {
                                         var height = (float)Math.Min(spectrum[i] * Height / 12, Height);
                                         var pos = i * step;
-                                        clds.FillRectangle(pos - lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
+                                        glowDs.FillRectangle(pos - lineWidth, halfHeight - height, lineWidth * 3, height * 2, colorRotator.Color);
                                         ds.FillRectangle(pos, halfHeight - height / 2, lineWidth, height, colorRotator.Color);
                                     }
                             }
 
                             using (var blurEffect = new GaussianBlurEffect())
                             {
-                                blurEffect.Source = objBlackAndWhite;
+                                blurEffect.Source = glowList;
                                 blurEffect.BlurAmount = 20f;
                                 blurEffect.Optimization = EffectOptimization.Speed;
                                 drawingSession.DrawImage(blurEffect);
                             }
                             using (var blurEffect = new GaussianBlurEffect())
                             {
-                                blurEffect.Source = objBlackAndWhite;
+                                blurEffect.Source = glowList;
                                 blurEffect.BlurAmount = Math.Min(Width / 12, 250);
                                 blurEffect.Optimization = EffectOptimization.Speed;
                                 drawingSession.DrawImage(blurEffect, 0, Height * 0.75f);
