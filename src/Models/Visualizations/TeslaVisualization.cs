@@ -137,7 +137,7 @@ namespace Obdera.Models.Visualizations
             // With no audio the spectrum keeps its previous values and is not decayed this tick.
             if (resampledSamples == null || resampledSamples.Length == 0)
                 return;
-            var magnitudesPart1 = FFT.fft(resampledSamples);
+            var fftResult = FFT.fft(resampledSamples);
             var dampingRatio = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.8;
             // Raising the ratio to SkippedFrames + 1 applies the decay of every missed tick at
             // once; 0.8 with two skipped frames gives 0.8^3 = 0.512.
@@ -152,7 +152,7 @@ namespace Obdera.Models.Visualizations
                 for (int m = 0; m < multiplier; m++)
                 {
                     var j = n * multiplier + m;
-                    sum += (magnitudesPart1[j] * FFT.HammingTable[j]).Magnitude;
+                    sum += (fftResult[j] * FFT.HammingTable[j]).Magnitude;
                 }
                 sum /= multiplier;
 

@@ -165,7 +165,7 @@ namespace Obdera.Models.Visualizations
             var resampledSamples = ReadResampledSamples(64 * multiplier, 32000);
             if (resampledSamples == null || resampledSamples.Length == 0)
                 return;
-            var magnitudesPart1 = FFT.fft(resampledSamples);
+            var fftResult = FFT.fft(resampledSamples);
             var dampingRatio = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
             // Compensates for skipped ticks by applying the missed decay steps in one power.
             if (SkippedFrames > 0)
@@ -179,7 +179,7 @@ namespace Obdera.Models.Visualizations
                 for (int m = 0; m < multiplier; m++)
                 {
                     var j = n * multiplier + m;
-                    sum += (magnitudesPart1[j] * FFT.HammingTable[j]).Magnitude;
+                    sum += (fftResult[j] * FFT.HammingTable[j]).Magnitude;
                 }
                 sum /= multiplier;
 
