@@ -178,20 +178,20 @@ namespace Obdera.Models.Visualizations
             {
                 Complex[] fft = FFT.fft(samples);
 
-                double k = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
+                double dampingRatio = Settings.Current.IsCustomDampingRatio ? Settings.Current.DampingRatio : 0.85;
 
                 if (SkippedFrames > 0)
                 {
                     // Each skipped frame would have applied one more damping step, so the factor
-                    // is raised to the number of missed steps. With k = 0.85 and two skipped
-                    // frames, k becomes 0.85^3 ≈ 0.614.
-                    k = Math.Pow(k, SkippedFrames + 1);
+                    // is raised to the number of missed steps. With a ratio of 0.85 and two skipped
+                    // frames, the ratio becomes 0.85^3 ≈ 0.614.
+                    dampingRatio = Math.Pow(dampingRatio, SkippedFrames + 1);
                 }
 
                 for (int i = 0; i < spectrum.Length; i++)
                 {
                     // Damping
-                    spectrum[i] = spectrum[i] > 0.1d ? spectrum[i] * k : 0;
+                    spectrum[i] = spectrum[i] > 0.1d ? spectrum[i] * dampingRatio : 0;
 
                     double mag = 0;
                     for (int j = 0; j < multiplier; j++)
@@ -450,7 +450,7 @@ namespace Obdera.Models.Visualizations
             ds.DrawRectangle(rect, colorRotator.Color);
 
             // 128 bins in 16 columns gives 8 bins averaged per column.
-            int height = spectrum.Length / 16;
+            int binsPerColumn = spectrum.Length / 16;
             float radius = (float)rect.Width / 64;
             double bottom = rect.Y + rect.Height - rect.Height / 32 - radius;
 
@@ -458,15 +458,15 @@ namespace Obdera.Models.Visualizations
             for (int i = 0; i < 16; i++)
             {
                 Rect r = new Rect(rect.X + rect.Width / 16 * i + rect.Width / 64, rect.Y + rect.Height / 32, rect.Width / 32, rect.Height - 2 * rect.Height / 32);
-                float e = (float)rect.Width / 64;
-                double height2 = spectrum.Skip(i * height).Take(height).Average();
+                float cornerRadius = (float)rect.Width / 64;
+                double level = spectrum.Skip(i * binsPerColumn).Take(binsPerColumn).Average();
                 // The average is capped at 1.15 so the dot stays near the top of its column on
                 // loud peaks.
-                height2 = Math.Min(height2, 1.15f);
+                level = Math.Min(level, 1.15f);
 
-                Vector2 center = new Vector2((float)(rect.X + rect.Width / 32 + rect.Width / 16 * i), (float)(bottom - height2 * rect.Height * 0.75));
+                Vector2 center = new Vector2((float)(rect.X + rect.Width / 32 + rect.Width / 16 * i), (float)(bottom - level * rect.Height * 0.75));
 
-                ds.DrawRoundedRectangle(r, e, e, colorRotator.Color);
+                ds.DrawRoundedRectangle(r, cornerRadius, cornerRadius, colorRotator.Color);
                 ds.FillCircle(center, radius, colorRotator.Color);
             }
         }
