@@ -61,7 +61,7 @@ namespace Obdera.Models.Visualizations
             var avgIntensity = spectrum.Average();
             // Scales radius to screen size: the mean of width and height divided by half the bin
             // count, e.g. (480+800)/2/64 = 10.
-            var rand = (Width + Height) / 2 / (spectrumLength / 2);
+            var radiusScale = (Width + Height) / 2 / (spectrumLength / 2);
 
             for (var i = 0; i < spectrum.Length; i++)
             {
@@ -69,7 +69,7 @@ namespace Obdera.Models.Visualizations
                 circle.Move(Width, Height);
 
                 // The bigger we get the faster we grow
-                circle.Radius = (float)(2 + (avgIntensity * rand * 3) + (spectrum[i] * rand));
+                circle.Radius = (float)(2 + (avgIntensity * radiusScale * 3) + (spectrum[i] * radiusScale));
             }
 
             await UI.RunAsync(new DispatchedHandler(() => HandleDeviceLost(Draw)));
@@ -105,9 +105,9 @@ namespace Obdera.Models.Visualizations
                 customBackground.TryDraw(ds, Width, Height);
 
                 using (var cl = new CanvasCommandList(ds))
-                using (var dsBorders = new CanvasCommandList(ds))
+                using (var borders = new CanvasCommandList(ds))
                 {
-                    using (CanvasDrawingSession borderDrawingSession = dsBorders.CreateDrawingSession())
+                    using (CanvasDrawingSession borderDrawingSession = borders.CreateDrawingSession())
                     using (CanvasDrawingSession clDrawingSession = cl.CreateDrawingSession())
                     {
                         foreach (var circle in circles)
@@ -128,7 +128,7 @@ namespace Obdera.Models.Visualizations
 
                     using (var gaussianBlurEffect = new GaussianBlurEffect())
                     {
-                        gaussianBlurEffect.Source = dsBorders;
+                        gaussianBlurEffect.Source = borders;
                         gaussianBlurEffect.BlurAmount = 10f;
                         gaussianBlurEffect.Optimization = EffectOptimization.Default;
                         ds.DrawImage(gaussianBlurEffect);

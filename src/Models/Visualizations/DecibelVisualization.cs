@@ -113,8 +113,8 @@ namespace Obdera.Models.Visualizations
         {
             // Scale is relative to the shorter side. Artwork is authored on a 1000-unit square, so
             // a 720x1280 screen gives 0.72 per unit.
-            var diag = Math.Min(Width, Height);
-            permille = diag / 1000f;
+            var shorterSide = Math.Min(Width, Height);
+            permille = shorterSide / 1000f;
         }
 
         private double CountDecibel()
@@ -262,10 +262,10 @@ namespace Obdera.Models.Visualizations
                 }
                 else
                 {
-                    using (CanvasImageBrush cib = new CanvasImageBrush(ds, backgroundImage))
+                    using (CanvasImageBrush backgroundBrush = new CanvasImageBrush(ds, backgroundImage))
                     {
-                        cib.ExtendX = cib.ExtendY = CanvasEdgeBehavior.Wrap;
-                        ds.FillRectangle(0, 0, Width, Height, cib);
+                        backgroundBrush.ExtendX = backgroundBrush.ExtendY = CanvasEdgeBehavior.Wrap;
+                        ds.FillRectangle(0, 0, Width, Height, backgroundBrush);
                     }
                 }
 

@@ -106,9 +106,9 @@ namespace Obdera.Models.Visualizations
         protected override async Task TimerTick()
         {
             PopulateSpectrum(samplesPerMag);
-            float k = (float)spectrum[0];
+            float bassMagnitude = (float)spectrum[0];
             if (parameters.SpotsEnabled)
-                spots.Update(k);
+                spots.Update(bassMagnitude);
             // At 0.25 degrees per tick, a full turn takes 1440 ticks.
             angleShift += 0.25f;
             if (angleShift >= 360)
@@ -331,10 +331,10 @@ namespace Obdera.Models.Visualizations
             {
                 // The side is the shorter pixel dimension plus one. The circle's diameter equals
                 // this side, so the image is cropped to its top-left square region.
-                var optimalRadius = ((int)image.SizeInPixels.Width < (int)image.SizeInPixels.Height
+                var side = ((int)image.SizeInPixels.Width < (int)image.SizeInPixels.Height
                     ? (int)image.SizeInPixels.Width : (int)image.SizeInPixels.Height);
-                optimalRadius += 1;
-                target = new CanvasRenderTarget(SwapChain.Device, optimalRadius, optimalRadius, 96f);
+                side += 1;
+                target = new CanvasRenderTarget(SwapChain.Device, side, side, 96f);
                 using (var ds = target.CreateDrawingSession())
                 {
                     // Tło
@@ -343,7 +343,7 @@ namespace Obdera.Models.Visualizations
                     // * okrągła figura
                     using (var brush = new CanvasImageBrush(ds, image) { SourceRectangle = new Windows.Foundation.Rect(0, 0, image.Bounds.Width, image.Bounds.Height) })
                     {
-                        using (var geometry = CanvasGeometry.CreateCircle(ds, optimalRadius / 2f, optimalRadius / 2f, optimalRadius / 2f))
+                        using (var geometry = CanvasGeometry.CreateCircle(ds, side / 2f, side / 2f, side / 2f))
                         {
                             ds.FillGeometry(geometry, brush);
                         }

@@ -190,9 +190,9 @@ namespace Obdera.Models.Visualizations
                     // Additive blending lets the strings glow over the background; SourceOver is
                     // restored afterwards.
                     drawingSession.Blend = CanvasBlend.Add;
-                    using (var image3 = GenerateSoundTexture(spectrum, samples))
+                    using (var soundTexture = GenerateSoundTexture(spectrum, samples))
                     {
-                        stringsShader.Source1 = image3;
+                        stringsShader.Source1 = soundTexture;
                         drawingSession.DrawImage(stringsShader);
                     }
                     drawingSession.Blend = CanvasBlend.SourceOver;

@@ -155,9 +155,9 @@ namespace Obdera.Models.Visualizations.Eclipse
             // result is added on top of the existing content.
             using (var buffer = new CanvasRenderTarget(ds.Device, width, height, 96))
             {
-                using (var x = buffer.CreateDrawingSession())
+                using (var bufferDs = buffer.CreateDrawingSession())
                 {
-                    RenderSpots(x);
+                    RenderSpots(bufferDs);
                 }
 
                 var oldBlend = ds.Blend;
