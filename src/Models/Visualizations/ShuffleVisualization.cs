@@ -292,14 +292,13 @@ namespace Obdera.Models.Visualizations
                       x.Path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase));
                 foreach (var file in files)
                 {
-                    var taskList = tasks;
                     var resourceCreator = SwapChain;
                     IRandomAccessStream stream = await file.OpenReadAsync();
                     // Each bitmap load is started without awaiting, then all are awaited together.
                     var task = CanvasBitmap.LoadAsync(resourceCreator, stream).AsTask();
                     // The stream is closed once its bitmap has loaded or failed.
                     _ = task.ContinueWith(t => stream.Dispose());
-                    taskList.Add(task);
+                    tasks.Add(task);
                 }
 
                 var images = shuffleImages;
