@@ -27,9 +27,9 @@ namespace Obdera.Models.Visualizations.Shared
         /// <summary>
         /// The base setup runs first so that Velocity and Lifetime exist before being used here.
         /// </summary>
-        protected override void InitializeParticle(Particle particle, Vector2 @where)
+        protected override void InitializeParticle(Particle particle, Vector2 where)
         {
-            base.InitializeParticle(particle, @where);
+            base.InitializeParticle(particle, where);
 
             // The particles slow down as they proceed
             particle.Acceleration = -particle.Velocity / particle.Lifetime;
