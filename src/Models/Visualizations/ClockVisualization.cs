@@ -149,8 +149,8 @@ namespace Obdera.Models.Visualizations
 
         private void PopulateSpectrum()
         {
-            int timeData = spectrumLength * 2;
-            samples = ReadResampledSamples(timeData, 32000);
+            int sampleCount = spectrumLength * 2;
+            samples = ReadResampledSamples(sampleCount, 32000);
 
             if (samples != null && samples.Length > 0)
             {
@@ -233,7 +233,7 @@ namespace Obdera.Models.Visualizations
                 var ypos = Height / 9.0f;
                 // Spreads the samples across the full width; samples.Length - 1 gaps end the last
                 // point at the right edge.
-                float xstep = Width / (float)(samples.Length - 1);
+                float xstep = Width / (samples.Length - 1);
 
                 for (int k = 0; k < 5; ++k)
                 {

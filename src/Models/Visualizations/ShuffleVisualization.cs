@@ -292,14 +292,13 @@ namespace Obdera.Models.Visualizations
                       x.Path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase));
                 foreach (var file in files)
                 {
-                    var taskList = tasks;
                     var resourceCreator = SwapChain;
                     IRandomAccessStream stream = await file.OpenReadAsync();
                     // Each bitmap load is started without awaiting, then all are awaited together.
                     var task = CanvasBitmap.LoadAsync(resourceCreator, stream).AsTask();
                     // The stream is closed once its bitmap has loaded or failed.
                     _ = task.ContinueWith(t => stream.Dispose());
-                    taskList.Add(task);
+                    tasks.Add(task);
                 }
 
                 var images = shuffleImages;
@@ -413,7 +412,7 @@ namespace Obdera.Models.Visualizations
         {
             // One horizontal stripe per bar stacked from the bottom; height is rounded up so
             // stripes leave no gaps.
-            float sizeX = (float)Math.Ceiling(this.Height / (float)spectrum.Length);
+            float sizeX = (float)Math.Ceiling(this.Height / spectrum.Length);
             
             for (int i = 0; i < spectrum.Length; i++)
             {
@@ -434,7 +433,7 @@ namespace Obdera.Models.Visualizations
             float r = average * scale * 75;
             Color color = colorRotator.Color;
             color.A = 195;
-            ds.FillEllipse((Vector2)center, r, r, color);
+            ds.FillEllipse(center, r, r, color);
 
             ds.Blend = CanvasBlend.Add;
             int index = GetIndexOfMaxValue(spectrum);
@@ -444,7 +443,7 @@ namespace Obdera.Models.Visualizations
             // Inner ring radius grows with the position of the loudest bar: bar 64 of 128 gives
             // r/2.
             float offset = r * index / spectrum.Length;
-            ds.DrawCircle(center, (float)offset, Color.FromArgb(255, valColor, valColor, valColor), strokeSize);
+            ds.DrawCircle(center, offset, Color.FromArgb(255, valColor, valColor, valColor), strokeSize);
             ds.DrawCircle(center, r + offset + scale, Color.FromArgb(255, valColor, valColor, valColor), 0.25f * scale);
         }
 
